@@ -1,6 +1,6 @@
 using BepInEx.Configuration;
 using HarmonyLib;
-using MultiplayerProtocol;
+using static SolvaRio.MultiplayerProtocol;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

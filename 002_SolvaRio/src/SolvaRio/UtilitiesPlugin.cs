@@ -227,5 +227,5 @@ public sealed class UtilitiesPlugin : BaseUnityPlugin, IMultiplayerModWithSettin
   /// <summary>
   /// Graphics changes are restored and every patch from this Harmony id is removed.
   /// </summary>
-  void OnDestroy() { GraphicsSettings.Restore(false); harmony?.UnpatchSelf(); }
+  void OnDestroy() { GraphicsSettings.Restore(false); harmony?.UnpatchAll(Guid); }
 }

@@ -13,11 +13,6 @@ using UnityEngine;
 namespace SyteTo;
 
 internal static partial class L10n {
-    private static readonly Dictionary<string, string> GenesisChineseByKey = new();
-    internal static readonly Dictionary<string, string> Es = new(StringComparer.Ordinal);
-    private static readonly ConcurrentDictionary<string, string> EsCache = new(StringComparer.Ordinal);
-    private static Harmony languagePatches;
-    private static bool genesisJsonPatched;
 
     /// <summary>
     /// The low ten bits are the primary language ID: 1033 &amp; 1023 = 9 (English), 3082 &amp; 1023

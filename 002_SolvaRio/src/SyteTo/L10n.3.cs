@@ -11,43 +11,12 @@ namespace SyteTo
 {
     internal static partial class L10n
     {
-        // Menu-only Nebula keys. Never add in-game identifiers or popup keys here.
-        // A missing key automatically uses Nebula's current English.
-        internal static readonly Dictionary<string, string> Phrases = new Dictionary<string, string>(StringComparer.Ordinal);
-
+        // ── ID → English ──
         internal static readonly Dictionary<string, string> EnglishKeys = new Dictionary<string, string>(StringComparer.Ordinal)
         {
             ["jps:menu:subtitle"] = "MELLATIA'S PENATES",
             ["jps:menu:title"] = "GALAXY MENU"
         };
-
-        internal static readonly Dictionary<string, string> Es = new Dictionary<string, string>(StringComparer.Ordinal)
-        {
-            ["GALAXY MENU"] = "MENÚ GALÁCTICO",
-            ["VERSỊON 2.7.0 READY"] = "VERSIÓN 2.7.0 LISTA",
-            ["CLOSE MENU"] = "CERRAR MENÚ",
-            ["Download New Game"] = "Descargar Nuevo Juego",
-            ["Single Match"] = "Nueva Partida",
-            ["Enter Cluster"] = "Crear Nueva Partida",
-            ["Random Cluster"] = "Aleatorio",
-            ["Dyson Sandbox"] = "Sandbox Dyson",
-            ["Local Cloud Cluster"] = "Clúster Local",
-            ["Multiplayer Online"] = "Multijugador Online",
-            ["Mods Loader"] = "Cargador de Mods",
-            ["Options"] = "Opciones",
-            ["System Download"] = "Descarga del sistema",
-            ["Reboot"] = "Reiniciar",
-            ["EXIT"] = "SALIR",
-        };
-
-        static Font menuChineseFont;
-        static bool menuFontTried;
-        static Font chineseFont;
-        static bool triedFont;
-        static readonly FieldInfo NativeNames;
-        static readonly FieldInfo NativeStrings;
-        static readonly ConcurrentDictionary<string, string> Cache = new ConcurrentDictionary<string, string>(StringComparer.Ordinal);
-        static readonly ConcurrentDictionary<string, Regex> Patterns = new ConcurrentDictionary<string, Regex>(StringComparer.Ordinal);
 
         static void LocalizeGalaxyMenu(UIGalaxySelect __instance)
         {

@@ -14,6 +14,8 @@ internal static partial class L10n
     // ------------------------------------------------------------------
     //  DICCIONARIO ID → ES
     // ------------------------------------------------------------------
+    // Menu-only Nebula keys. Never add in-game identifiers or popup keys here.
+    // A missing key automatically uses Nebula's current English.
     internal static readonly Dictionary<string, string> Phrases = new()
     {
         { "XR_Container_000", "BIOMA ACUATICO" },
@@ -39,9 +41,6 @@ internal static partial class L10n
         { "XR_Container_020", "BIOMA GENERICO B" },
         { "XR_Container_021", "BIOMA GENERICO C" },
     };
-
-    // ── ID → English ──
-    internal static readonly Dictionary<string, string> EnglishKeys;
 
     // ── ID → chino ──
     private static readonly Dictionary<string, string> GenesisChineseByKey = new()
@@ -106,6 +105,21 @@ internal static partial class L10n
         {"Seed Culture", "Cultivo de Semillas"},
         {"Enable All", "Activar Todo"},
         {"Disable All", "Desactivar Todo"},
+        {"GALAXY MENU", "MENÚ GALÁCTICO"},
+        {"VERSỊON 2.7.0 READY", "VERSIÓN 2.7.0 LISTA"},
+        {"CLOSE MENU", "CERRAR MENÚ"},
+        {"Download New Game", "Descargar Nuevo Juego"},
+        {"Single Match", "Nueva Partida"},
+        {"Enter Cluster", "Crear Nueva Partida"},
+        {"Random Cluster", "Aleatorio"},
+        {"Dyson Sandbox", "Sandbox Dyson"},
+        {"Local Cloud Cluster", "Clúster Local"},
+        {"Multiplayer Online", "Multijugador Online"},
+        {"Mods Loader", "Cargador de Mods"},
+        {"Options", "Opciones"},
+        {"System Download", "Descarga del sistema"},
+        {"Reboot", "Reiniciar"},
+        {"EXIT", "SALIR"},
     };
 
     // Cache para traducciones explícitas ES (evita lookups repetidos)
