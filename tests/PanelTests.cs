@@ -15,7 +15,7 @@ public class PanelTests
         Host.Press(KeyCode.Escape); Host.Frame();
         Assert.False(Start.Plugin.PanelOpen);
 
-        Start.OpenPanel();
+        Start.OpenPanel("Graphics");
         Host.Click("Show FPS and frame time"); Host.Frame(); Host.Frames(70);
         Assert.Contains(Host.Drawn, c => c.Kind == ControlKind.Label && c.Text.StartsWith("Essentials  ") && c.Text.Contains(" FPS · "));
         File.Delete(Start.ConfigFile);
@@ -24,7 +24,7 @@ public class PanelTests
         string config = File.ReadAllText(Start.ConfigFile);
         Assert.Contains("ShowFPS = true", config);
         Assert.Contains("PanelKey = F10 + LeftControl", config);
-        Start.OpenPanel(); Host.Click("Show FPS and frame time"); Host.Frame(); Start.Plugin.ClosePanel();
+        Start.OpenPanel("Graphics"); Host.Click("Show FPS and frame time"); Host.Frame(); Start.Plugin.ClosePanel();
     }
 
     [Fact]
