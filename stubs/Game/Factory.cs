@@ -118,7 +118,7 @@ public class PlanetFactory
     /// <summary>Pose of a building (positive id) or pending building (negative id).</summary>
     public Pose ObjectPose(int objId) => objId > 0 ? new Pose(entityPool[objId].pos, entityPool[objId].rot) : new Pose(prebuildPool[-objId].pos, prebuildPool[-objId].rot);
     public short ObjectProto(int objId) => objId > 0 ? entityPool[objId].protoId : objId < 0 ? prebuildPool[-objId].protoId : (short)0;
-    /// <summary>Every building and pending building whose 1 m collider touches the segment a–b.</summary>
+    /// <summary>Every building and pending building whose 2 m collider touches the segment a–b.</summary>
     public ColliderData[] Colliders(Vector3 a, Vector3 b)
     {
         var hits = new List<ColliderData>();
@@ -129,7 +129,7 @@ public class PlanetFactory
     static bool Near(Vector3 p, Vector3 a, Vector3 b)
     {
         var ab = b - a; float t = ab.sqrMagnitude < 1e-6f ? 0 : Mathf.Clamp01(Vector3.Dot(p - a, ab) / ab.sqrMagnitude);
-        return (a + ab * t - p).sqrMagnitude <= 1f;
+        return (a + ab * t - p).sqrMagnitude <= 4f;
     }
     /// <summary>Builds a finished building at once, as the game does for the world's starting buildings.</summary>
     public int NewStorage(Vector3 pos, int proto) => AddEntityDataWithComponents(new EntityData { protoId = (short)proto, pos = pos, rot = Quaternion.identity }, 0);
