@@ -1,6 +1,6 @@
 // The start: lays out a BepInEx folder, runs the preloader patcher's Finish, starts the stand-in
 // game, registers the plugin infos of Nebula's API and DSPModSave, adds the plugin as the
-// chainloader does, runs frames, presses Ctrl+F10 and prints what the screen shows.
+// chainloader does, starts a game, runs frames, presses Ctrl+F10 and prints what the screen shows.
 using System;
 using System.IO;
 using BepInEx;
@@ -21,10 +21,11 @@ static class Program
         AssemblyPatcher.RunPatchers();
 
         GameLoop.Boot();
-        DSPGame.StartGame();
         Chainloader.Register("dsp.nebula-multiplayer-api", "NebulaMultiplayerModApi", "2.0.0");
         Chainloader.Register("crecheng.DSPModSave", "DSPModSave", "1.2.2");
         Chainloader.Load<SolvaRio.UtilitiesPlugin>();
+        Host.Frames(2);
+        DSPGame.StartGame();
 
         Host.Frames(10);
         Host.Press(KeyCode.LeftControl, KeyCode.F10);

@@ -21,10 +21,11 @@ static class Start
         Directory.CreateDirectory(Path.Combine(Root, "config"));
         Paths.SetRoot(Root);
         GameLoop.Boot();
-        DSPGame.StartGame();
         Chainloader.Register("dsp.nebula-multiplayer-api", "NebulaMultiplayerModApi", "2.0.0");
         Chainloader.Register("crecheng.DSPModSave", "DSPModSave", "1.2.2");
         plugin = Chainloader.Load<SolvaRio.UtilitiesPlugin>();
+        Host.Frames(2);
+        DSPGame.StartGame();
         Host.Frames(3);
     }
 

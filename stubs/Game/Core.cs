@@ -18,6 +18,7 @@ public static class DSPGame
     internal static void Begin(GameData data)
     {
         GameMain.data = data; GameMain.isRunning = true; data.ArrivePlanet(data.galaxy.planets[0]);
+        UIRoot.instance?.uiGame.CreateOnce();
         data.mainPlayer.controller.actionBuild.Init(data.mainPlayer.factory);
     }
     /// <summary>Leaves the game for the main menu.</summary>

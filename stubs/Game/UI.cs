@@ -63,7 +63,6 @@ public class UIReplicatorWindow : ManualBehaviour
         w.typeButton2 = UIBuild.Node("type-2", go.transform, new Vector2(-200, 240), new Vector2(90, 24), typeof(UIButton)).GetComponent<UIButton>();
         UIBuild.Label("Buildings", w.typeButton2.transform, Vector2.zero, new Vector2(90, 24));
         go.SetActive(false);
-        w._Init();
         return w;
     }
     protected override void _OnInit() { RefreshRecipeIcons(); }
@@ -116,14 +115,16 @@ public class UIStationWindow : ManualBehaviour
         var go = UIBuild.Node("Station Window", parent, Vector2.zero, new Vector2(600, 600));
         var w = go.AddComponent<UIStationWindow>(); w.windowTrans = (RectTransform)go.transform;
         w.storageUIPrefab = UIBuild.Node("storage", go.transform, new Vector2(40, -90), new Vector2(500, 70), typeof(UIStationStorage)).GetComponent<UIStationStorage>();
-        w.storageUIs = new UIStationStorage[5];
-        for (int i = 0; i < 5; i++) { var s = UnityEngine.Object.Instantiate(w.storageUIPrefab, w.storageUIPrefab.transform.parent); ((RectTransform)s.transform).anchoredPosition = new Vector2(40, -90 - 76 * i); s.stationWindow = w; s._Create(); w.storageUIs[i] = s; }
         w.storageUIPrefab.gameObject.SetActive(false);
         go.SetActive(false);
-        w._Create();
         return w;
     }
-    protected override void _OnCreate() { }
+    /// <summary>Builds the five storage rows from the prefab.</summary>
+    protected override void _OnCreate()
+    {
+        storageUIs = new UIStationStorage[5];
+        for (int i = 0; i < 5; i++) { var s = UnityEngine.Object.Instantiate(storageUIPrefab, storageUIPrefab.transform.parent); ((RectTransform)s.transform).anchoredPosition = new Vector2(40, -90 - 76 * i); s.stationWindow = this; s._Create(); storageUIs[i] = s; }
+    }
     /// <summary>Shows one storage row per slot of the station.</summary>
     public void OnStationIdChange()
     {
@@ -161,7 +162,13 @@ public class UIOptionWindow : ManualBehaviour
     protected override void _OnClose() { DSPGame.globalOption.Apply(); }
 }
 
-public class UIGame : MonoBehaviour { public UIReplicatorWindow replicator; public UIStationWindow stationWindow; public UIOptionWindow optionWindow; }
+public class UIGame : MonoBehaviour
+{
+    public UIReplicatorWindow replicator; public UIStationWindow stationWindow; public UIOptionWindow optionWindow;
+    bool created;
+    /// <summary>The game's UI is created and initialized when the first game starts.</summary>
+    public void CreateOnce() { if (created) return; created = true; stationWindow._Create(); replicator._Init(); }
+}
 
 public class UIRoot : MonoBehaviour
 {
