@@ -12,7 +12,7 @@ namespace UnityEngine
     /// <summary>One control as it was drawn: its kind, text, state and where.</summary>
     public sealed class Control
     {
-        public ControlKind Kind; public string Text, Window; public bool Enabled, On; public float Value; public Rect Rect; public Matrix4x4 Matrix;
+        public ControlKind Kind; public string Text, Window; public bool Enabled, On; public float Value; public Rect Rect; public Matrix4x4 Matrix; public Font Font;
         public override string ToString() => Kind + (Kind == ControlKind.Toggle ? (On ? " [x] " : " [ ] ") : Kind == ControlKind.Slider ? " " + Value.ToString("0.##") + " " : " ") + Text + (Enabled ? "" : " (disabled)");
     }
 
@@ -73,7 +73,7 @@ namespace UnityEngine
 
         internal static Control Add(ControlKind kind, string text, Rect rect)
         {
-            var c = new Control { Kind = kind, Text = text, Enabled = enabled, Rect = rect, Matrix = matrix, Window = window };
+            var c = new Control { Kind = kind, Text = text, Enabled = enabled, Rect = rect, Matrix = matrix, Window = window, Font = skin.font };
             Host.drawing.Add(c); return c;
         }
         /// <summary>True when a queued click names this control; a disabled control ignores it.</summary>
