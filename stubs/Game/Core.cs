@@ -99,7 +99,6 @@ public class StorageComponent
     public int id;
     public GRID[] grids;
     public bool changed;
-    public int optimizationResets;
     public StorageComponent(int size) { grids = new GRID[size]; }
 
     /// <summary>Fills the static stack table from the item prototypes.</summary>
@@ -165,9 +164,8 @@ public class StorageComponent
         if (taken > 0) NotifyStorageChange();
         return taken;
     }
-    public int GetItemCount(int itemId) => grids.Where(g => g.itemId == itemId).Sum(g => g.count);
     public void NotifyStorageChange() { changed = true; }
-    public void ResetOptimizationFlags() { optimizationResets++; }
+    public void ResetOptimizationFlags() { }
 }
 
 public class Mecha { public StorageComponent reactorStorage = new StorageComponent(4), warpStorage = new StorageComponent(1); }

@@ -8,14 +8,13 @@ public class GPUInstancingManager
 {
     public bool renderVegetable = true;
     public int specifyPlanet;
-    /// <summary>Draw calls of the last Render: vegetation only while renderVegetable is on.</summary>
-    public int vegetationDraws, buildingDraws;
+    /// <summary>Vegetation draw calls of the last Render: only while renderVegetable is on.</summary>
+    public int vegetationDraws;
     public void Render()
     {
         int draws = 0;
         if (renderVegetable) draws = 1;
         vegetationDraws = draws;
-        buildingDraws = 1;
     }
 }
 

@@ -100,8 +100,7 @@ public class UIStationStorage : MonoBehaviour
 {
     public UIStationWindow stationWindow;
     public int index;
-    public bool created;
-    public void _Create() { created = true; }
+    public void _Create() { }
 }
 
 public class UIStationWindow : ManualBehaviour

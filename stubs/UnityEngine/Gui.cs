@@ -29,9 +29,9 @@ namespace UnityEngine
     public enum FocusType { Passive, Keyboard }
     public static class GUIUtility
     {
-        static int next;
         public static int hotControl { get; set; }
-        public static int GetControlID(int hint, FocusType focus) => hint * 31 + ++next % 1;
+        /// <summary>Controls keep their hint as their id, so the same control gets the same id every pass.</summary>
+        public static int GetControlID(int hint, FocusType focus) => hint;
         public static void RotateAroundPivot(float angle, Vector2 pivot)
         {
             GUI.matrix = Matrix4x4.Translate(pivot) * Matrix4x4.Rotate(Quaternion.AngleAxis(angle, Vector3.forward)) * Matrix4x4.Translate(-(Vector3)pivot) * GUI.matrix;

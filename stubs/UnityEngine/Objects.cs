@@ -46,8 +46,6 @@ namespace UnityEngine
         }
     }
 
-    public enum HideFlags { None }
-
     public class GameObject : Object
     {
         internal static readonly List<GameObject> All = new List<GameObject>();

@@ -13,7 +13,6 @@ using UnityEngine;
 namespace SyteTo;
 
 internal static partial class L10n {
-
     /// <summary>
     /// The low ten bits are the primary language ID: 1033 &amp; 1023 = 9 (English), 3082 &amp; 1023
     /// = 10 (Spanish).
