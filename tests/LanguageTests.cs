@@ -20,6 +20,7 @@ public class LanguageTests
             Host.Press(KeyCode.LeftControl, KeyCode.Z); Host.Frames(2);
             Assert.StartsWith("Deshecho: 1 construcciones desmontadas", UIRealtimeTip.Last);
             Assert.Equal("Densidad", Localization.Translate("Density"));
+            Assert.Equal("BIOMA OCEANICO", Localization.Translate("XR_Container_009"));
             DSPGame.EndGame(); UIRoot.instance.galaxySelect._Open(); Host.Frame();
             Assert.Contains(UIRoot.instance.galaxySelect.GetComponentsInChildren<Text>(true), t => t.text == "MENÚ GALÁCTICO");
             UIRoot.instance.galaxySelect._Close(); DSPGame.StartGame(); Host.Frame();

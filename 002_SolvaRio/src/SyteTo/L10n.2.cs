@@ -64,7 +64,7 @@ internal static partial class L10n {
             if (zh != __0) __result = zh; else __result = Chinese(__result);
             return;
         }
-        if (IsSpanish && __0 != null && Es.TryGetValue(__0, out string spanish)) { __result = spanish; return; }
+        if (IsSpanish && __0 != null && (GenesisSpanishByKey.TryGetValue(__0, out string spanish) || Es.TryGetValue(__0, out spanish))) { __result = spanish; return; }
         // This applies only to an English locale whose result still contains Han. Other
         // non-Spanish locales are left untouched at 72.
         if (!IsSpanish && EnglishLocale(Localization.CurrentLanguageLCID) && HasHan(__result)) {

@@ -11,6 +11,10 @@ namespace SyteTo
 {
     internal static partial class L10n
     {
+        // Menu-only Nebula keys. Never add in-game identifiers or popup keys here.
+        // A missing key automatically uses Nebula's current English.
+        internal static readonly Dictionary<string, string> Phrases = new Dictionary<string, string>(StringComparer.Ordinal);
+
         // ── ID → English ──
         internal static readonly Dictionary<string, string> EnglishKeys = new Dictionary<string, string>(StringComparer.Ordinal)
         {

@@ -14,9 +14,7 @@ internal static partial class L10n
     // ------------------------------------------------------------------
     //  DICCIONARIO ID → ES
     // ------------------------------------------------------------------
-    // Menu-only Nebula keys. Never add in-game identifiers or popup keys here.
-    // A missing key automatically uses Nebula's current English.
-    internal static readonly Dictionary<string, string> Phrases = new()
+    internal static readonly Dictionary<string, string> GenesisSpanishByKey = new()
     {
         { "XR_Container_000", "BIOMA ACUATICO" },
         { "XR_Container_001", "BIOMA DESERTICO" },
