@@ -8,11 +8,11 @@ public class ConstructionTests
     static PlayerAction_Build Build => GameMain.mainPlayer.controller.actionBuild;
 
     /// <summary>The player places storage boxes with the click tool in one go; returns their prebuild ids.</summary>
-    internal static int[] Place(int count, float x = 0)
+    internal static int[] Place(int count, float x = 0, int proto = 2101)
     {
-        GameMain.mainPlayer.package.AddItem(2101, count, 0, out _);
+        GameMain.mainPlayer.package.AddItem(proto, count, 0, out _);
         Build.SetTool(Build.clickTool);
-        for (int i = 0; i < count; i++) Build.buildPreviews.Add(new BuildPreview { item = LDB.items.Select(2101), desc = LDB.items.Select(2101).prefabDesc, lpos = new Vector3(x + 3 * i, 200, -30), condition = EBuildCondition.Ok });
+        for (int i = 0; i < count; i++) Build.buildPreviews.Add(new BuildPreview { item = LDB.items.Select(proto), desc = LDB.items.Select(proto).prefabDesc, lpos = new Vector3(x + 3 * i, 200, -30), condition = EBuildCondition.Ok });
         Build.clickTool.CreatePrebuilds();
         var ids = Build.buildPreviews.Select(p => -p.objId).ToArray();
         Build.SetTool(null);

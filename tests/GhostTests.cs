@@ -87,6 +87,21 @@ public class GhostTests
     }
 
     [Fact]
+    public void MatchInserterSkipsBeltsThatWereUndoneOrFinished()
+    {
+        Start.NewGame();
+        int belt = -ConstructionTests.Place(1, 5, 2001)[0]; ConstructionTests.Place(1, 5.8f, 2001);
+        Host.Press(KeyCode.LeftControl, KeyCode.Z); Host.Frames(2);
+        var bp = new BuildPreview { lpos2 = new Vector3(5.45f, 200, -30) };
+        Assert.True(Build.clickTool.MatchInserter(bp));
+        Assert.Equal(belt, bp.outputObjId); Assert.Equal(new Vector3(5.5f, 200, -30), bp.lpos2);
+        int built = Factory.BuildFinally(-belt);
+        var end = new BuildPreview { lpos2 = new Vector3(5, 200, -29.6f) };
+        Assert.True(Build.clickTool.MatchInserter(end));
+        Assert.Equal(built, end.outputObjId);
+    }
+
+    [Fact]
     public void PortsMustFaceEachOtherUnlessTheyAreBeltEnds()
     {
         Assert.True(SolvaRio.GhostSorters401.Aligned(Vector3.forward, -Vector3.forward, Vector3.forward, false, false));

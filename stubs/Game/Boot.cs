@@ -86,8 +86,8 @@ public class GameLoop : MonoBehaviour
             ui.replicator._Update();
             if (build.inserterTool.active)
             {
-                build.inserterTool.DeterminePreviews(); build.inserterTool.CheckBuildConditions();
-                if (build.inserterTool.waitForConfirm && VFInput._buildConfirm.onDown) build.inserterTool.CreatePrebuilds();
+                build.inserterTool.DeterminePreviews();
+                if (build.inserterTool.CheckBuildConditions() && build.inserterTool.waitForConfirm && VFInput._buildConfirm.onDown) build.inserterTool.CreatePrebuilds();
             }
             if (build.blueprintCopyTool.active && (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl)) && Input.GetKeyDown(KeyCode.V)) build.blueprintCopyTool.UseToPasteNow();
             if (build.activeTool != null && Input.GetKeyDown(KeyCode.Escape)) build.SetTool(null);

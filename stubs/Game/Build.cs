@@ -173,7 +173,7 @@ public class BuildTool_Click : BuildTool
         for (i = 1 - f.prebuildCursor; i < f.entityCursor; i++)
         {
             candidate = i;
-            if (candidate == 0 || f.ObjectProto(candidate) == 0 || !(LDB.items.Select(f.ObjectProto(candidate))?.prefabDesc?.isBelt ?? false)) continue;
+            if (candidate == 0 || f.ObjectProto(candidate) == 0 || candidate < 0 && f.prebuildPool[-candidate].isDestroyed || !(LDB.items.Select(f.ObjectProto(candidate))?.prefabDesc?.isBelt ?? false)) continue;
             distance = (f.ObjectPose(candidate).position - end).magnitude;
             if (distance < nearest) { nearest = distance; castId = candidate; count++; }
         }
@@ -228,7 +228,8 @@ public class BuildTool_Inserter : BuildTool
         }
         if (startObjectId <= 0 || startObjectId == castObjectId) return;
         var a = GetObjectPose(startObjectId); var b = GetObjectPose(castObjectId);
-        buildPreviews.Add(new BuildPreview { item = handItem, desc = handPrefabDesc, lpos = a.position, lpos2 = b.position, inputObjId = startObjectId, outputObjId = castObjectId, condition = EBuildCondition.Ok });
+        buildPreviews.Add(new BuildPreview { item = handItem, desc = handPrefabDesc, lpos = a.position, lpos2 = b.position, inputObjId = startObjectId, outputObjId = castObjectId, condition = EBuildCondition.Ok,
+            inputFromSlot = FreeSlot(startObjectId, b.position), inputToSlot = 1, outputToSlot = FreeSlot(castObjectId, a.position) });
         waitForConfirm = true; actionBuild.model.cursorText = "Connect";
     }
 
@@ -248,6 +249,18 @@ public class BuildTool_Inserter : BuildTool
             }
         }
         return ok;
+    }
+    /// <summary>The object's free slot nearest to a point.</summary>
+    int FreeSlot(int objId, Vector3 toward)
+    {
+        var pose = GetObjectPose(objId); var slots = GetLocalSlots(objId); int best = 0; float nearest = float.MaxValue;
+        for (int i = 0; i < slots.Length; i++)
+        {
+            factory.ReadObjectConn(objId, i, out _, out int other, out _);
+            float d = (pose.position + pose.rotation * slots[i].position - toward).sqrMagnitude;
+            if (other == 0 && d < nearest) { nearest = d; best = i; }
+        }
+        return best;
     }
     public void CreatePrebuilds() { PlacePreviews(); buildPreviews.Clear(); controller.cmd.stage = 0; startObjectId = 0; }
 }

@@ -109,7 +109,7 @@ public class StorageComponent
         foreach (var item in LDB.items.dataArray) itemStackCount[item.ID] = item.StackSize;
     }
 
-    /// <summary>Reads grids written by Export; a slot's size is its item's stack size.</summary>
+    /// <summary>Reads grids written by Export; each slot keeps the stack size it was saved with.</summary>
     public void Import(BinaryReader r)
     {
         grids = new GRID[r.ReadInt32()];
