@@ -63,10 +63,16 @@ public class RecipeTests
         Host.MouseEvent(EventType.MouseUp, corner + new Vector2(100, 50)); Host.Frame();
         Assert.Equal(rect.width + 100, Host.Drawn.First(c => c.Text == "Pinned recipe").Rect.width);
         Assert.Contains("," + ((rect.width + 100) / 1920f).ToString("R", System.Globalization.CultureInfo.InvariantCulture) + ",", Pins);
+        var title = new Vector2(rect.x + 20, rect.y + 10);
+        Host.Hold(KeyCode.Mouse0); Host.MouseEvent(EventType.MouseDown, title); Host.Frame();
+        Host.MouseEvent(EventType.MouseDrag, title + new Vector2(200, 200)); Host.Frame();
+        Host.Release(KeyCode.Mouse0); Host.MouseEvent(EventType.MouseUp, title + new Vector2(200, 200)); Host.Frame();
+        Assert.Equal(rect.position + new Vector2(200, 200), Host.Drawn.First(c => c.Text == "Pinned recipe").Rect.position);
+        Assert.StartsWith("PinnedRecipes = 1," + ((rect.x + 200) / 1920f).ToString("R", System.Globalization.CultureInfo.InvariantCulture) + ",", Pins);
 
         var host = Start.Plugin.gameObject; Object.Destroy(host.GetComponent<SolvaRio.RecipePins>()); host.AddComponent<SolvaRio.RecipePins>(); Host.Frame();
         Assert.InRange(Host.Drawn.First(c => c.Text == "Pinned recipe").Rect.width, rect.width + 99.9f, rect.width + 100.1f);
-        Assert.InRange(Host.Drawn.First(c => c.Text == "Pinned recipe").Rect.x, rect.x - .1f, rect.x + .1f);
+        Assert.InRange(Host.Drawn.First(c => c.Text == "Pinned recipe").Rect.x, rect.x + 199.9f, rect.x + 200.1f);
         Host.Click("×"); Host.Frame(); Host.Frame();
         Assert.False(Host.Shows("Pinned recipe")); Assert.Equal("PinnedRecipes = ", Pins);
         Window._Close();

@@ -84,16 +84,26 @@ namespace UnityEngine
             if (seen != Host.click.Item2) return false;
             Host.click = null; return c.Enabled;
         }
+        // The window being drawn, the one dragged by its DragWindow area, and where it was gripped.
+        static int current, dragged; static Vector2 grip;
         public static Rect Window(int id, Rect rect, WindowFunction func, string title, GUIStyle style)
         {
+            var e = Event.current;
+            if (dragged == id && e.type == EventType.MouseDrag) { rect.position = e.mousePosition - grip; e.Use(); }
+            if (dragged == id && e.type == EventType.MouseUp) { dragged = 0; e.Use(); }
             Add(ControlKind.Window, title, rect);
-            var outer = window; window = title; var e = Event.current; var mouse = e.mousePosition; e.mousePosition = mouse - rect.position;
+            var outer = window; window = title; current = id; var mouse = e.mousePosition; e.mousePosition = mouse - rect.position;
             var m = matrix;
             try { GUILayout.Reset(rect.width, rect.height); func(id); }
             finally { matrix = m; window = outer; e.mousePosition = mouse; }
             return rect;
         }
-        public static void DragWindow(Rect area) { }
+        /// <summary>A left mouse-down inside the area (window coordinates) starts dragging the window being drawn.</summary>
+        public static void DragWindow(Rect area)
+        {
+            var e = Event.current;
+            if (e.type == EventType.MouseDown && e.button == 0 && area.Contains(e.mousePosition)) { dragged = current; grip = e.mousePosition; e.Use(); }
+        }
         public static void Label(Rect r, string text) => Add(ControlKind.Label, text, r);
         public static void Label(Rect r, string text, GUIStyle style) => Add(ControlKind.Label, text, r);
         public static void Box(Rect r, string text) => Add(ControlKind.Box, text, r);
