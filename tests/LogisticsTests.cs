@@ -12,7 +12,7 @@ public class LogisticsTests
     static UIGalaxySelect Galaxy => UIRoot.instance.galaxySelect;
 
     /// <summary>In the main menu: the galaxy screen's button, then the sliders and "Save defaults".</summary>
-    static void SaveDefaults(int planetSlots, int starSlots, float planetFactor, float starFactor, int drones, int vessels)
+    internal static void SaveDefaults(int planetSlots, int starSlots, float planetFactor, float starFactor, int drones, int vessels)
     {
         DSPGame.EndGame(); Host.Frame();
         Galaxy._Open(); Host.Frame();

@@ -1,5 +1,6 @@
 using System.Linq;
 using NebulaAPI;
+using NebulaModel.Packets.Logistics;
 using SolvaRio;
 using UnityEngine;
 using Xunit;
@@ -79,6 +80,30 @@ public class MultiplayerTests
         Assert.Equal(600, LDB.items.Select(1101).StackSize);
         DSPGame.StartGame(); Host.Frames(2);
         Stacks("0", "0");
+    }
+
+    [Fact]
+    public void NebulasStationSyncOnAClientTakesTheHostsSlotCountButKeepsOccupiedSlots()
+    {
+        Start.NewGame(); LogisticsTests.SaveDefaults(7, 9, 1, 1, 0, 0); DSPGame.StartGame(); Host.Frame();
+        NebulaModAPI.Host(); Host.Frames(2);
+        byte[] settings = (byte[])NebulaModAPI.Join(2, "Ann", 101, "1.0.0").Connection.Sent[0];
+        NebulaModAPI.EndGame(); DSPGame.EndGame(); Host.Frame();
+        Assert.True(NebulaModAPI.JoinAsClient(5, "1.0.0", settings)); DSPGame.StartGame(); Host.Frames(2);
+        var f = GameMain.mainPlayer.factory;
+        int p = f.NewStation(new Vector3(20, 200, 0), 2103), i = f.NewStation(new Vector3(-20, 200, 0), 2104);
+        var planetary = f.transport.stationPool[f.entityPool[p].stationId]; var stellar = f.transport.stationPool[f.entityPool[i].stationId];
+        System.Array.Resize(ref planetary.storage, 5); System.Array.Resize(ref stellar.storage, 5);
+        var server = NebulaModAPI.ServerConnection;
+        NebulaModAPI.Receive(new StationUIInitialSync { PlanetId = 101, StationId = planetary.id, ItemId = new[] { 1001, 1002, 1101, 1102, 1104, 1201, 1210 } }, server);
+        Assert.Equal(7, planetary.storage.Length); Assert.Equal(1210, planetary.storage[6].itemId);
+        NebulaModAPI.Receive(new ILSArriveStarPlanetResponse { StationGId = new[] { stellar.gid }, StorageLength = new[] { 9 }, ItemId = new int[9], ItemCount = new int[9] }, server);
+        Assert.Equal(9, stellar.storage.Length);
+        var refused = Assert.Throws<System.InvalidOperationException>(() => NebulaModAPI.Receive(new StationUIInitialSync { PlanetId = 101, StationId = planetary.id, ItemId = new int[5] }, server));
+        Assert.Equal("Station synchronization would discard occupied slots", refused.Message);
+        Assert.Equal(7, planetary.storage.Length); Assert.Equal(1001, planetary.storage[0].itemId);
+        NebulaModAPI.EndGame(); DSPGame.EndGame(); Host.Frame();
+        LogisticsTests.SaveDefaults(0, 0, 1, 1, 0, 0); DSPGame.StartGame(); Host.Frame();
     }
 
     [Fact]

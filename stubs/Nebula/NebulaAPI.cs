@@ -134,6 +134,8 @@ namespace NebulaAPI
         static readonly Dictionary<Type, object> processors = new Dictionary<Type, object>();
         public static event Action OnMultiplayerGameStarted, OnMultiplayerGameEnded;
         public static event Action<IPlayerData> OnPlayerJoinedGame, OnPlayerLeftGame;
+        /// <summary>Nebula's own processors serve its own packets.</summary>
+        static NebulaModAPI() { RegisterPackets(typeof(NebulaModAPI).Assembly); }
 
         /// <summary>Registers every [RegisterPacketProcessor] class of the assembly for its packet type.</summary>
         public static void RegisterPackets(Assembly assembly)
@@ -236,6 +238,44 @@ namespace NebulaNetwork.PacketProcessors.Factory
                 build.DoDismantleObject(packet.ObjId);
             }
             finally { f.IsIncomingRequest.Value = false; }
+        }
+    }
+}
+
+namespace NebulaModel.Packets.Logistics
+{
+    /// <summary>The host's slots of one station, sent when a client opens its window.</summary>
+    public class StationUIInitialSync { public int PlanetId { get; set; } public int StationId { get; set; } public int[] ItemId { get; set; } public int[] ItemCount { get; set; } }
+    /// <summary>The host's slots of interstellar stations, StorageLength entries each, one after another.</summary>
+    public class ILSArriveStarPlanetResponse { public int[] StationGId { get; set; } public int[] StorageLength { get; set; } public int[] ItemId { get; set; } public int[] ItemCount { get; set; } }
+}
+
+namespace NebulaNetwork.PacketProcessors.Logistics
+{
+    using NebulaModel.Packets.Logistics;
+    /// <summary>A client writes the host's items and counts into the station's slots, one slot per entry.</summary>
+    [RegisterPacketProcessor]
+    public class StationUIInitialSyncProcessor : BasePacketProcessor<StationUIInitialSync>
+    {
+        public override void ProcessPacket(StationUIInitialSync packet, INebulaConnection conn)
+        {
+            var station = GameMain.galaxy?.PlanetById(packet.PlanetId)?.factory?.transport?.stationPool[packet.StationId];
+            if (station == null) return;
+            for (int i = 0; i < packet.ItemId.Length; i++) { station.storage[i].itemId = packet.ItemId[i]; if (packet.ItemCount != null) station.storage[i].count = packet.ItemCount[i]; }
+        }
+    }
+    /// <summary>A client writes each listed interstellar station's slots from the packet's item arrays.</summary>
+    [RegisterPacketProcessor]
+    public class ILSArriveStarPlanetResponseProcessor : BasePacketProcessor<ILSArriveStarPlanetResponse>
+    {
+        public override void ProcessPacket(ILSArriveStarPlanetResponse packet, INebulaConnection conn)
+        {
+            var pool = GameMain.data.galacticTransport.stationPool;
+            for (int k = 0, offset = 0; k < packet.StationGId.Length; offset += packet.StorageLength[k++])
+            {
+                var station = pool[packet.StationGId[k]];
+                for (int i = 0; station != null && i < packet.StorageLength[k]; i++) { station.storage[i].itemId = packet.ItemId[offset + i]; station.storage[i].count = packet.ItemCount[offset + i]; }
+            }
         }
     }
 }
