@@ -71,10 +71,9 @@ public class PlayerAction_Build
     /// <summary>Dismantles a building (positive id) or pending building (negative id) and refunds its item.</summary>
     public bool DoDismantleObject(int objId)
     {
-        var f = factory; if (f == null || objId == 0) return false;
+        var f = factory; if (f == null || !f.Exists(objId)) return false;
         short proto = f.ObjectProto(objId);
-        if (objId > 0) { if (objId >= f.entityCursor || f.entityPool[objId].id != objId) return false; f.RemoveEntityWithComponents(objId); }
-        else { if (-objId >= f.prebuildCursor || f.prebuildPool[-objId].id != -objId) return false; f.RemovePrebuildWithComponents(-objId); }
+        if (objId > 0) f.RemoveEntityWithComponents(objId); else f.RemovePrebuildWithComponents(-objId);
         controller.player.package.AddItem(proto, 1, 0, out _);
         return true;
     }
@@ -123,8 +122,7 @@ public class BuildTool_BlueprintCopy : BuildTool
         var list = new List<BlueprintBuilding>();
         foreach (int id in selectedObjIds.OrderBy(i => i))
         {
-            bool alive = id > 0 ? id < factory.entityCursor && factory.entityPool[id].id == id : id < 0 && -id < factory.prebuildCursor && factory.prebuildPool[-id].id == -id;
-            if (alive) list.Add(new BlueprintBuilding { index = list.Count, itemId = factory.ObjectProto(id), localPos = factory.ObjectPose(id).position });
+            if (factory.Exists(id)) list.Add(new BlueprintBuilding { index = list.Count, itemId = factory.ObjectProto(id), localPos = factory.ObjectPose(id).position });
         }
         blueprint = new BlueprintData { buildings = list.ToArray(), reforms = new[] { 1 } };
     }
@@ -173,7 +171,7 @@ public class BuildTool_Click : BuildTool
         for (i = 1 - f.prebuildCursor; i < f.entityCursor; i++)
         {
             candidate = i;
-            if (candidate == 0 || f.ObjectProto(candidate) == 0 || candidate < 0 && f.prebuildPool[-candidate].isDestroyed || !(LDB.items.Select(f.ObjectProto(candidate))?.prefabDesc?.isBelt ?? false)) continue;
+            if (!f.Exists(candidate) || !(LDB.items.Select(f.ObjectProto(candidate))?.prefabDesc?.isBelt ?? false)) continue;
             distance = (f.ObjectPose(candidate).position - end).magnitude;
             if (distance < nearest) { nearest = distance; castId = candidate; count++; }
         }

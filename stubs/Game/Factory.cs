@@ -117,6 +117,8 @@ public class PlanetFactory
 
     /// <summary>Pose of a building (positive id) or pending building (negative id).</summary>
     public Pose ObjectPose(int objId) => objId > 0 ? new Pose(entityPool[objId].pos, entityPool[objId].rot) : new Pose(prebuildPool[-objId].pos, prebuildPool[-objId].rot);
+    /// <summary>Whether a building (positive id) or pending building (negative id) is still in its pool.</summary>
+    internal bool Exists(int objId) => objId > 0 ? objId < entityCursor && entityPool[objId].id == objId : objId < 0 && -objId < prebuildCursor && prebuildPool[-objId].id == -objId;
     public short ObjectProto(int objId) => objId > 0 ? entityPool[objId].protoId : objId < 0 ? prebuildPool[-objId].protoId : (short)0;
     /// <summary>Every building and pending building whose 2 m collider touches the segment a–b.</summary>
     public ColliderData[] Colliders(Vector3 a, Vector3 b)
