@@ -6,7 +6,7 @@ using Xunit;
 public class PanelTests
 {
     [Fact]
-    public void J1_ControlF10OpensThePanelWithItsTabsAndTheCrossSavesTheConfig()
+    public void J1_ControlF10OpensThePanelWithItsTabsAndClosingItSavesTheConfig()
     {
         Start.NewGame();
         Start.OpenPanel();
@@ -24,7 +24,12 @@ public class PanelTests
         string config = File.ReadAllText(Start.ConfigFile);
         Assert.Contains("ShowFPS = true", config);
         Assert.Contains("PanelKey = F10 + LeftControl", config);
-        Start.OpenPanel("Graphics"); Host.Click("Show FPS and frame time"); Host.Frame(); Start.Plugin.ClosePanel();
+        Start.OpenPanel("Graphics"); Host.Click("Show FPS and frame time"); Host.Frame();
+        Host.Press(KeyCode.Escape); Host.Frame();
+        Assert.Contains("ShowFPS = false", File.ReadAllText(Start.ConfigFile));
+        Start.OpenPanel(); Host.Frame(); File.Delete(Start.ConfigFile);
+        Host.Press(KeyCode.LeftControl, KeyCode.F10); Host.Frame();
+        Assert.True(File.Exists(Start.ConfigFile));
     }
 
     [Fact]

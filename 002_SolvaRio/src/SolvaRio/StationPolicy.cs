@@ -390,14 +390,14 @@ namespace SolvaRio
                 Vector3 bitangent = Vector3.Cross(normal, tangent).normalized;
                 // The ring grows from 2 to 10 units and restarts every 1.2 s.
                 float radius = 2f + 8f * (age % 1.2f) / 1.2f;
-                Vector2 last = Vector2.zero;
+                Vector2 last = Vector2.zero; float lastZ = 0;
                 for (int i = 0; i <= 32; i++)
                 {
                     float a = i * Mathf.PI / 16f;
                     Vector3 sp = camera.WorldToScreenPoint(point + (tangent * Mathf.Cos(a) + bitangent * Mathf.Sin(a)) * radius);
                     Vector2 ring = new Vector2(sp.x, Screen.height - sp.y);
                     // Segments with an end behind the camera are skipped.
-                    if (i > 0 && sp.z > 0) Line(last, ring, 2); last = ring;
+                    if (i > 0 && sp.z > 0 && lastZ > 0) Line(last, ring, 2); last = ring; lastZ = sp.z;
                 }
                 Line(screen + new Vector2(0, -24), screen, 3); Line(screen + new Vector2(-6, -7), screen, 3); Line(screen + new Vector2(6, -7), screen, 3);
             }

@@ -162,7 +162,7 @@ internal static class UndoConstruction
             {
                 // Once the context is invalid, every remaining entry is kept for retry instead of
                 // being dismantled.
-                if (job.Valid != null && !job.Valid()) { for (; job.Index >= 0; job.Index--) job.Retry.Add(job.Batch.Entries[job.Index]); job.Failed += job.Retry.Count; break; }
+                if (job.Valid != null && !job.Valid()) { job.Failed += job.Index + 1; for (; job.Index >= 0; job.Index--) job.Retry.Add(job.Batch.Entries[job.Index]); break; }
                 var entry = job.Batch.Entries[job.Index--]; var id = ObjectId(entry);
                 // Changed or vanished entries are skipped and are never retried.
                 if (id == 0) { job.Skipped++; Forget(entry); continue; }

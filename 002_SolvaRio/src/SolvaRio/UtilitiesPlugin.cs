@@ -111,8 +111,8 @@ public sealed class UtilitiesPlugin : BaseUnityPlugin, IMultiplayerModWithSettin
     StationSettings.Tick();
     UndoConstruction.Tick(); CutMove45.Tick();
     // The panel key is ignored while a text field has input focus.
-    if (GameMain.isRunning && !DSPGame.IsMenuDemo && panelKey.Value.IsDown() && !VFInput.inputing) open = !open;
-    if (open && Input.GetKeyDown(KeyCode.Escape)) open = false;
+    if (GameMain.isRunning && !DSPGame.IsMenuDemo && panelKey.Value.IsDown() && !VFInput.inputing) { open = !open; if (!open) Config.Save(); }
+    if (open && Input.GetKeyDown(KeyCode.Escape)) { open = false; Config.Save(); }
     // A world change forces stack limits to be reapplied once the item table is loaded for that
     // game.
     if (!ReferenceEquals(world, GameMain.data)) {

@@ -261,8 +261,9 @@ namespace SyteTo
             // This general split runs only after the specific " · " patterns above have failed.
             if (body.Contains(" · ")) return string.Join(" · ", body.Split(new[] { " · " }, StringSplitOptions.None).Select(Chinese));
             // Here value equals body. The game's zh-CN table is tried by key, then by position of
-            // the English text.
-            return NativeText(value, 0x804, true);
+            // the English text; a value it does not hold falls back to its English text.
+            string native = NativeText(value, 0x804, true);
+            return native != value ? native : english;
         }
     }
 }
