@@ -235,6 +235,7 @@ namespace SolvaRio
             // everything, so no shade shows.
             for (int i = 0; i < shades.Count; i++) shades[i].gameObject.SetActive(i < recipes.Length && recipes[i] != null && !RecipeSearch.Matches(recipes[i], query));
             foreach (var saved in titles) if (saved.Key != null) saved.Key.text = saved.Value;
+            summary.gameObject.SetActive(!string.IsNullOrWhiteSpace(query));
             if (string.IsNullOrWhiteSpace(query))
             {
                 summary.text = "";
