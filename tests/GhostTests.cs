@@ -104,9 +104,9 @@ public class GhostTests
     [Fact]
     public void PortsMustFaceEachOtherUnlessTheyAreBeltEnds()
     {
-        Assert.True(SolvaRio.GhostSorters401.Aligned(Vector3.forward, -Vector3.forward, Vector3.forward, false, false));
-        Assert.False(SolvaRio.GhostSorters401.Aligned(Vector3.right, -Vector3.forward, Vector3.forward, false, false));
-        Assert.True(SolvaRio.GhostSorters401.Aligned(Vector3.right, -Vector3.forward, Vector3.forward, true, false));
-        Assert.False(SolvaRio.GhostSorters401.Aligned(Vector3.forward, -Vector3.forward, Vector3.zero, true, true));
+        Assert.True(SolvaRio.GhostSorters.Aligned(Vector3.forward, -Vector3.forward, Vector3.forward, false, false));
+        Assert.False(SolvaRio.GhostSorters.Aligned(Vector3.right, -Vector3.forward, Vector3.forward, false, false));
+        Assert.True(SolvaRio.GhostSorters.Aligned(Vector3.right, -Vector3.forward, Vector3.forward, true, false));
+        Assert.False(SolvaRio.GhostSorters.Aligned(Vector3.forward, -Vector3.forward, Vector3.zero, true, true));
     }
 }

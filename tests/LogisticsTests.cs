@@ -104,14 +104,14 @@ public class LogisticsTests
     [Fact]
     public void PolicyRangesAndTheSaveSchemaRoundTrip()
     {
-        Assert.Throws<InvalidDataException>(() => new SolvaRio.StationPolicy455.Policy(13, 0, 1, 1, 0, 0));
-        Assert.Throws<InvalidDataException>(() => new SolvaRio.StationPolicy455.Policy(0, 0, 1, 1, 301, 0));
-        Assert.Throws<InvalidDataException>(() => new SolvaRio.StationPolicy455.Policy(0, 0, .5f, 1, 0, 0));
+        Assert.Throws<InvalidDataException>(() => new SolvaRio.StationPolicy.Policy(13, 0, 1, 1, 0, 0));
+        Assert.Throws<InvalidDataException>(() => new SolvaRio.StationPolicy.Policy(0, 0, 1, 1, 301, 0));
+        Assert.Throws<InvalidDataException>(() => new SolvaRio.StationPolicy.Policy(0, 0, .5f, 1, 0, 0));
         var ms = new MemoryStream(); var w = new BinaryWriter(ms); w.Write(45501); w.Write(7); w.Write(9); w.Write(2.5f); w.Write(1f); w.Write(100); w.Write(12); w.Write(false);
-        var p = SolvaRio.StationPolicy455.Read(new BinaryReader(new MemoryStream(ms.ToArray())));
+        var p = SolvaRio.StationPolicy.Read(new BinaryReader(new MemoryStream(ms.ToArray())));
         Assert.Equal(7, p.PlanetSlots); Assert.Equal(2.5f, p.PlanetFactor); Assert.Equal(12, p.Vessels);
         var bad = new MemoryStream(ms.ToArray()); bad.WriteByte(0); bad.Position = 0; bad.Write(new byte[] { 1, 0, 0, 0 }, 0, 4); bad.Position = 0;
-        Assert.Throws<InvalidDataException>(() => SolvaRio.StationPolicy455.Read(new BinaryReader(bad)));
+        Assert.Throws<InvalidDataException>(() => SolvaRio.StationPolicy.Read(new BinaryReader(bad)));
     }
 
     [Fact]
@@ -119,11 +119,11 @@ public class LogisticsTests
     {
         Start.NewGame();
         var s = Station(1);
-        SolvaRio.StationPolicy455.Current = new SolvaRio.StationPolicy455.Policy(6, 0, 1, 1, 0, 0);
+        SolvaRio.StationPolicy.Current = new SolvaRio.StationPolicy.Policy(6, 0, 1, 1, 0, 0);
         SolvaRio.StationSettings.Configure(s);
         Assert.Equal(6, s.storage.Length);
         s.storage[5].itemId = 1101;
-        SolvaRio.StationPolicy455.Current = new SolvaRio.StationPolicy455.Policy(2, 0, 1, 1, 0, 0);
+        SolvaRio.StationPolicy.Current = new SolvaRio.StationPolicy.Policy(2, 0, 1, 1, 0, 0);
         SolvaRio.StationSettings.Configure(s);
         Assert.Equal(6, s.storage.Length);
         var belt = new CargoPath(); belt.rear.Add(1210);

@@ -76,7 +76,7 @@ public class MultiplayerTests
         Assert.True(Host.Shows("Host · Ping"));
 
         NebulaModAPI.EndGame(); DSPGame.EndGame(); Host.Frame();
-        Assert.Null(UtilitiesPlugin.HostItems); Assert.Null(StationPolicy455.Current);
+        Assert.Null(UtilitiesPlugin.HostItems); Assert.Null(StationPolicy.Current);
         Assert.Equal(600, LDB.items.Select(1101).StackSize);
         DSPGame.StartGame(); Host.Frames(2);
         Stacks("0", "0");

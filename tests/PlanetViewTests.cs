@@ -69,21 +69,21 @@ public class PlanetViewTests
     [Fact]
     public void TheRayHitsTheNearSideAndTheEdgeArrowStopsAtTheMargins()
     {
-        Assert.True(SolvaRio.AstralPingView401.RayPoint(new Vector3(0, 300, 0), new Vector3(0, -1, 0), 200, out var hit));
+        Assert.True(SolvaRio.AstralPingView.RayPoint(new Vector3(0, 300, 0), new Vector3(0, -1, 0), 200, out var hit));
         Assert.Equal(new Vector3(0, 200, 0), hit);
-        Assert.False(SolvaRio.AstralPingView401.RayPoint(new Vector3(0, 300, 0), Vector3.up, 200, out _));
-        Assert.Equal(new Vector2(1885, 540), SolvaRio.AstralPingView401.Edge(new Vector2(1, 0), 1920, 1080));
-        Assert.Equal(new Vector2(960, 65), SolvaRio.AstralPingView401.Edge(new Vector2(0, -5), 1920, 1080));
+        Assert.False(SolvaRio.AstralPingView.RayPoint(new Vector3(0, 300, 0), Vector3.up, 200, out _));
+        Assert.Equal(new Vector2(1885, 540), SolvaRio.AstralPingView.Edge(new Vector2(1, 0), 1920, 1080));
+        Assert.Equal(new Vector2(960, 65), SolvaRio.AstralPingView.Edge(new Vector2(0, -5), 1920, 1080));
     }
 
     [Fact]
     public void PingsFromOnePlayerAreLimitedToOneASecondAndMustLieOnThePlanet()
     {
-        Assert.True(SolvaRio.PingNetwork401.AcceptRate(77, 0));
-        Assert.False(SolvaRio.PingNetwork401.AcceptRate(77, 9999999));
-        Assert.True(SolvaRio.PingNetwork401.AcceptRate(77, 10000000));
-        Assert.True(SolvaRio.PingNetwork401.Valid(new SolvaRio.AstralPingPacket401(101, new Vector3(0, 200, 0), 1, "a"), 200));
-        Assert.False(SolvaRio.PingNetwork401.Valid(new SolvaRio.AstralPingPacket401(101, new Vector3(0, 260, 0), 1, "a"), 200));
-        Assert.False(SolvaRio.PingNetwork401.Valid(new SolvaRio.AstralPingPacket401(101, new Vector3(float.NaN, 200, 0), 1, "a"), 200));
+        Assert.True(SolvaRio.PingNetwork.AcceptRate(77, 0));
+        Assert.False(SolvaRio.PingNetwork.AcceptRate(77, 9999999));
+        Assert.True(SolvaRio.PingNetwork.AcceptRate(77, 10000000));
+        Assert.True(SolvaRio.PingNetwork.Valid(new SolvaRio.AstralPingPacket401(101, new Vector3(0, 200, 0), 1, "a"), 200));
+        Assert.False(SolvaRio.PingNetwork.Valid(new SolvaRio.AstralPingPacket401(101, new Vector3(0, 260, 0), 1, "a"), 200));
+        Assert.False(SolvaRio.PingNetwork.Valid(new SolvaRio.AstralPingPacket401(101, new Vector3(float.NaN, 200, 0), 1, "a"), 200));
     }
 }

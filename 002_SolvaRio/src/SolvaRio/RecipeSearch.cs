@@ -45,7 +45,7 @@ namespace SolvaRio
             if (e.button == PointerEventData.InputButton.Left && (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt)) && ___recipeProtoArray != null && ___mouseRecipeIndex >= 0 && ___mouseRecipeIndex < ___recipeProtoArray.Length)
             {
                 var r = ___recipeProtoArray[___mouseRecipeIndex];
-                if (r?.Results != null && r.Results.Length > 0) { RecipeExplorer453.Open(r.Results[0]); e.Use(); return false; }
+                if (r?.Results != null && r.Results.Length > 0) { RecipeExplorer.Open(r.Results[0]); e.Use(); return false; }
             }
             if (e.button != PointerEventData.InputButton.Middle) return true;
             if (___recipeProtoArray != null && ___mouseRecipeIndex >= 0 && ___mouseRecipeIndex < ___recipeProtoArray.Length && ___recipeProtoArray[___mouseRecipeIndex] != null) RecipePins.Pin(___recipeProtoArray[___mouseRecipeIndex].ID);

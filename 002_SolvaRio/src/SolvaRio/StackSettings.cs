@@ -68,7 +68,7 @@ internal static class StackSettings
             if (storage.grids[i].stackSize != wanted) { storage.grids[i].stackSize = wanted; changed = true; }
         }
         if (changed) { storage.ResetOptimizationFlags(); storage.changed = true; }
-        SafeStackLimits43.Track(storage);
+        SafeStackLimits.Track(storage);
     }
     private static void Imported(StorageComponent __instance) { Refresh(__instance); }
     /// <summary>

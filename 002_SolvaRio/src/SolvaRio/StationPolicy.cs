@@ -13,7 +13,7 @@ namespace SolvaRio
     /// values are frozen before DSP creates/loads worlds. Nebula hosts advertise the frozen values;
     /// clients write them after Nebula's GameDesc has been applied and before GameData.NewGame/Import.
     /// </summary>
-    internal static class StationPolicy455
+    internal static class StationPolicy
     {
         internal sealed class Policy
         {
@@ -70,9 +70,9 @@ namespace SolvaRio
         {
             // Priority.First sets Current before other prefixes and the original method build
             // station containers.
-            h.Patch(AccessTools.Method(typeof(GameData), "NewGame"), prefix: new HarmonyMethod(typeof(StationPolicy455), nameof(NewGame)) { priority = Priority.First });
-            h.Patch(AccessTools.Method(typeof(GameData), "Import"), prefix: new HarmonyMethod(typeof(StationPolicy455), nameof(LoadGame)) { priority = Priority.First });
-            h.Patch(AccessTools.Method(typeof(GameData), "Destroy"), postfix: new HarmonyMethod(typeof(StationPolicy455), nameof(Destroy)));
+            h.Patch(AccessTools.Method(typeof(GameData), "NewGame"), prefix: new HarmonyMethod(typeof(StationPolicy), nameof(NewGame)) { priority = Priority.First });
+            h.Patch(AccessTools.Method(typeof(GameData), "Import"), prefix: new HarmonyMethod(typeof(StationPolicy), nameof(LoadGame)) { priority = Priority.First });
+            h.Patch(AccessTools.Method(typeof(GameData), "Destroy"), postfix: new HarmonyMethod(typeof(StationPolicy), nameof(Destroy)));
         }
         private static void NewGame(GameData __instance)
         {
@@ -125,7 +125,7 @@ namespace SolvaRio
         internal static void IntoOtherSave() { pendingSave = Native(); }
     }
 
-    public sealed class RecipeExplorer453 : MonoBehaviour
+    public sealed class RecipeExplorer : MonoBehaviour
     {
         private int selected;
         private int tab;
@@ -150,7 +150,7 @@ namespace SolvaRio
         {
             if (UtilitiesPlugin.Instance == null || LDB.items.Select(item) == null) return;
             // One window component is reused, and opening another item retargets it.
-            var window = UtilitiesPlugin.Instance.gameObject.GetComponent<RecipeExplorer453>() ?? UtilitiesPlugin.Instance.gameObject.AddComponent<RecipeExplorer453>();
+            var window = UtilitiesPlugin.Instance.gameObject.GetComponent<RecipeExplorer>() ?? UtilitiesPlugin.Instance.gameObject.AddComponent<RecipeExplorer>();
             window.selected = item; window.world = GameMain.data; window.tab = 0; window.scroll = Vector2.zero;
         }
         private void Update()
@@ -251,7 +251,7 @@ namespace SolvaRio
         /// </summary>
         internal static string CleanName(string name) { name = (name ?? "Player").Replace('\n', ' ').Replace('\r', ' '); return name.Length > 32 ? name.Substring(0, 32) : name; }
     }
-    internal static class PingNetwork401
+    internal static class PingNetwork
     {
         /// <summary>
         /// A thread-safe queue. Update drains it each frame.
@@ -277,7 +277,7 @@ namespace SolvaRio
         { while (Incoming.TryDequeue(out _)) { } lock (Gate) Last.Clear(); }
         internal static void Send(AstralPingPacket401 packet) { Sender?.Invoke(packet); }
     }
-    public sealed class AstralPingView401 : MonoBehaviour
+    public sealed class AstralPingView : MonoBehaviour
     {
         private ConfigEntry<bool> pingsEnabled;
         private ConfigEntry<KeyboardShortcut> key;
@@ -310,9 +310,9 @@ namespace SolvaRio
         {
             // A new world drops the shown ping, the throttle and any queued or rate-limited
             // packets.
-            if (world != GameMain.data) { world = GameMain.data; shown = null; armed = false; nextSend = 0; PingNetwork401.Reset(); }
+            if (world != GameMain.data) { world = GameMain.data; shown = null; armed = false; nextSend = 0; PingNetwork.Reset(); }
             if (pingsEnabled == null || !pingsEnabled.Value || !UtilitiesPlugin.Ready || !GameMain.isRunning || GameMain.localPlanet == null || DSPGame.IsMenuDemo) { armed = false; shown = null; return; }
-            while (PingNetwork401.Incoming.TryDequeue(out var received)) if (received.PlanetId == GameMain.localPlanet.id) Show(received);
+            while (PingNetwork.Incoming.TryDequeue(out var received)) if (received.PlanetId == GameMain.localPlanet.id) Show(received);
             if (shown != null && Time.unscaledTime - shownAt > 8) shown = null;
             if (VFInput.inputing) { armed = false; return; }
             // nextSend limits local pings to one per second.
@@ -326,13 +326,13 @@ namespace SolvaRio
             point = point.normalized * (p.data.QueryHeight(point.normalized) + 0.3f);
             // Without an identity provider, the ping uses sender 0 and "You".
             string name = "You"; int sender = 0;
-            var identity = PingNetwork401.Identity?.Invoke(); if (identity != null) { sender = identity.Item1; name = identity.Item2; }
+            var identity = PingNetwork.Identity?.Invoke(); if (identity != null) { sender = identity.Item1; name = identity.Item2; }
             var packet = new AstralPingPacket401(p.id, point, sender, name);
             // Local pings pass the same check as received ones. This check needs the lifted point
             // within r+50.
-            if (!PingNetwork401.Valid(packet, p.realRadius)) return;
+            if (!PingNetwork.Valid(packet, p.realRadius)) return;
             // Shown locally first, because sending does not loop back to this player.
-            armed = false; nextSend = Time.unscaledTime + 1f; Show(packet); PingNetwork401.Send(packet);
+            armed = false; nextSend = Time.unscaledTime + 1f; Show(packet); PingNetwork.Send(packet);
         }
         private void Show(AstralPingPacket401 packet)
         {

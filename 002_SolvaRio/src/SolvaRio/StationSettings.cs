@@ -20,12 +20,12 @@ namespace SolvaRio {
         /// Slot counts must be 0..12, where 0 means native, and factors 1..10.
         /// </summary>
         internal static bool Valid(int p, int s, float a, float b) => p >= 0 && p <= 12 && s >= 0 && s <= 12 && !float.IsNaN(a) && !float.IsNaN(b) && a >= 1f && a <= 10f && b >= 1f && b <= 10f;
-        internal static int PSlots => StationPolicy455.Current?.PlanetSlots ?? 0;
-        internal static int SSlots => StationPolicy455.Current?.StarSlots ?? 0;
-        internal static float PFactor => StationPolicy455.Current?.PlanetFactor ?? 1f;
-        internal static float SFactor => StationPolicy455.Current?.StarFactor ?? 1f;
-        internal static int Drones => StationPolicy455.Current?.Drones ?? 0;
-        internal static int Vessels => StationPolicy455.Current?.Vessels ?? 0;
+        internal static int PSlots => StationPolicy.Current?.PlanetSlots ?? 0;
+        internal static int SSlots => StationPolicy.Current?.StarSlots ?? 0;
+        internal static float PFactor => StationPolicy.Current?.PlanetFactor ?? 1f;
+        internal static float SFactor => StationPolicy.Current?.StarFactor ?? 1f;
+        internal static int Drones => StationPolicy.Current?.Drones ?? 0;
+        internal static int Vessels => StationPolicy.Current?.Vessels ?? 0;
         /// <summary>
         /// "R" with the invariant culture keeps the floats round-trippable and independent of the
         /// local decimal separator.
@@ -140,7 +140,7 @@ namespace SolvaRio {
         private static void Descriptors() { foreach (bool st in new[] { false, true }) { var b = Base(st); var d = Descriptor(st); if (d == null) continue; d.stationMaxItemKinds = TargetSlots(st); d.stationMaxItemCount = Capacity(st) - Extra(st); if (st) { d.stationMaxDroneCount = Drones == 0 ? b.drones : Drones; d.stationMaxShipCount = Vessels == 0 ? b.ships : Vessels; } } }
         internal static void RestoreDescriptors() { foreach (var kv in Bases) { kv.Key.stationMaxItemKinds = kv.Value.slots; kv.Key.stationMaxItemCount = kv.Value.capacity; kv.Key.stationMaxDroneCount = kv.Value.drones; kv.Key.stationMaxShipCount = kv.Value.ships; } }
         internal static void Apply() {
-            if (!StationPolicy455.Ready || DSPGame.IsMenuDemo || LDB.items?.dataArray == null) return;
+            if (!StationPolicy.Ready || DSPGame.IsMenuDemo || LDB.items?.dataArray == null) return;
             lock (Gate) {
                 Descriptors();
                 var fs = GameMain.data?.factories; if (fs != null) foreach (var f in fs) { var pool = f?.transport?.stationPool; if (pool == null) continue; foreach (var s in pool) Configure(s); }
@@ -161,7 +161,7 @@ namespace SolvaRio {
         /// </summary>
         private static void Imported(StationComponent __instance) { States.GetOrCreateValue(__instance).imported = true; lock (Gate) Configure(__instance); }
         internal static void Configure(StationComponent s) {
-            if (!StationPolicy455.Ready || DSPGame.IsMenuDemo || s == null || s.storage == null || s.storage.Length == 0 || s.isCollector || s.isVeinCollector) return;
+            if (!StationPolicy.Ready || DSPGame.IsMenuDemo || s == null || s.storage == null || s.storage.Length == 0 || s.isCollector || s.isVeinCollector) return;
             if (s.isStellar) Fleet(s);
             // Before any capacity has been applied, the unmultiplied native capacity plus
             // researched extra counts as the old default.
@@ -281,11 +281,11 @@ namespace SolvaRio {
         private static void WindowFit(UIStationWindow __instance) { if (__instance.windowTrans == null) return; if (!Windows.TryGetValue(__instance, out WindowState state)) { state = new WindowState { scale = __instance.windowTrans.localScale }; Windows.Add(__instance, state); } RectTransform parent = __instance.windowTrans.parent as RectTransform; float h = parent == null ? Screen.height : parent.rect.height; float f = Math.Min(1f, Math.Max(.3f, (h - 36f) / Math.Max(1f, __instance.windowTrans.rect.height))); __instance.windowTrans.localScale = state.scale * f; }
 
         internal static void Draw() {
-            bool editable = StationPolicy455.Editable;
+            bool editable = StationPolicy.Editable;
             GUI.enabled = editable;
             GUILayout.Label(SyteTo.L10n.Text("LOGISTICS · global per station type"));
             GUILayout.Label(SyteTo.L10n.Text(editable ? "Settings for NEW games only. Existing games keep their saved configuration." : "Station settings are fixed for this game. Existing products and vehicles are preserved."));
-            if (!editable && StationPolicy455.Current?.Legacy == true) GUILayout.Label(SyteTo.L10n.Text("Legacy save: existing stations keep their individual slots and limits."));
+            if (!editable && StationPolicy.Current?.Legacy == true) GUILayout.Label(SyteTo.L10n.Text("Legacy save: existing stations keep their individual slots and limits."));
             // -1 marks drafts not yet loaded, so the config is read into them once.
             if (draftP < 0) { draftP = PlanetSlots.Value; draftS = StarSlots.Value; draftA = PlanetFactor.Value; draftB = StarFactor.Value; draftD = DroneLimit.Value; draftV = VesselLimit.Value; }
             int p = editable ? draftP : PSlots, s = editable ? draftS : SSlots, d = editable ? draftD : Drones, v = editable ? draftV : Vessels;

@@ -17,9 +17,9 @@ namespace SolvaRio;
 [BepInDependency("crecheng.DSPModSave", BepInDependency.DependencyFlags.HardDependency)]
 public sealed class UtilitiesPlugin : BaseUnityPlugin, IMultiplayerModWithSettings, IMultiplayerMod, IModCanSave {
   // Per-save data written through DSPModSave.
-  void IModCanSave.Export(BinaryWriter w) { StationPolicy455.Write(w); }
-  void IModCanSave.Import(BinaryReader r) { StationPolicy455.Import(r); }
-  public void IntoOtherSave() { StationPolicy455.IntoOtherSave(); }
+  void IModCanSave.Export(BinaryWriter w) { StationPolicy.Write(w); }
+  void IModCanSave.Import(BinaryReader r) { StationPolicy.Import(r); }
+  public void IntoOtherSave() { StationPolicy.IntoOtherSave(); }
   public const string Guid = "com.mellatia.utilities";
   public string Version { get; } = "1.0.0";
   /// <summary>
@@ -35,7 +35,7 @@ public sealed class UtilitiesPlugin : BaseUnityPlugin, IMultiplayerModWithSettin
   internal void OpenPanel() { open = true; }
   internal void OpenLogisticsMenu() {
     // The logistics tab opens only when the policy can be edited.
-    if (!StationPolicy455.Editable) return;
+    if (!StationPolicy.Editable) return;
     tab = 3; open = true;
   }
   internal static Action PublishSettings, NetworkTick;
@@ -76,19 +76,19 @@ public sealed class UtilitiesPlugin : BaseUnityPlugin, IMultiplayerModWithSettin
     harmony = new Harmony(Guid);
     L10n.InstallSpanish(harmony);
     StackSettings.Install(harmony);
-    SafeStackLimits43.Install(harmony);
+    SafeStackLimits.Install(harmony);
     RenderOptions.Install(harmony);
     GraphicsSettings.Install(harmony);
     UndoConstruction.Install(harmony, Config);
     MoveItems.Install(harmony, Config);
     RecipeSearch.Install(harmony);
     StationSettings.Install(harmony, Config);
-    StationPolicy455.Install(harmony); LogisticsMenu456.Install(harmony);
-    CutMove45.Install(harmony, Config);
-    GasEquator45.Configure(Config);
+    StationPolicy.Install(harmony); LogisticsMenu.Install(harmony);
+    CutMove.Install(harmony, Config);
+    GasEquator.Configure(Config);
     // These modules are patched only at startup, which is why toggling them needs a restart.
-    if (ghosts.Value) { GhostSorters401.Install(harmony, Config); GhostDrag403.Install(harmony); }
-    if (pings.Value) gameObject.AddComponent<AstralPingView401>().Configure(Config);
+    if (ghosts.Value) { GhostSorters.Install(harmony, Config); GhostDrag.Install(harmony); }
+    if (pings.Value) gameObject.AddComponent<AstralPingView>().Configure(Config);
     // The bridge is resolved by type name and invoked by reflection. Any failure leaves
     // NetworkReady false, which keeps stack editing locked in multiplayer.
     if (AccessTools.TypeByName("NebulaAPI.NebulaModAPI") != null) {
@@ -100,16 +100,16 @@ public sealed class UtilitiesPlugin : BaseUnityPlugin, IMultiplayerModWithSettin
     }
     gameObject.AddComponent<GraphicsSettings>();
     gameObject.AddComponent<RecipePins>();
-    gameObject.AddComponent<GasEquator45>();
+    gameObject.AddComponent<GasEquator>();
     gameObject.AddComponent<DistantEffects>();
     materialsText = materials.Value.ToString(); buildingsText = buildings.Value.ToString();
     Logger.LogInfo("Essentials " + Version + " | Ctrl+F10 settings | Alt+middle-click ping | optional Nebula");
   }
   void Update() {
     NetworkTick?.Invoke();
-    StationPolicy455.EnsureWorld();
+    StationPolicy.EnsureWorld();
     StationSettings.Tick();
-    UndoConstruction.Tick(); CutMove45.Tick();
+    UndoConstruction.Tick(); CutMove.Tick();
     // The panel key is ignored while a text field has input focus.
     if (GameMain.isRunning && !DSPGame.IsMenuDemo && panelKey.Value.IsDown() && !VFInput.inputing) { open = !open; if (!open) Config.Save(); }
     if (open && Input.GetKeyDown(KeyCode.Escape)) { open = false; Config.Save(); }
@@ -219,7 +219,7 @@ public sealed class UtilitiesPlugin : BaseUnityPlugin, IMultiplayerModWithSettin
       if (GUILayout.Button(L10n.Text("Undo latest construction"))) UndoConstruction.Request();
     }
     // Tab 2 also draws the cut and equator settings beneath the construction block.
-    if (tab == 2) { CutMove45.Draw(); GasEquator45.DrawSetting(); }
+    if (tab == 2) { CutMove.Draw(); GasEquator.DrawSetting(); }
     if (tab == 3) StationSettings.Draw();
     GUILayout.Space(12); GUILayout.Label(L10n.Text("Settings shortcut: " + panelKey.Value.ToString() + " (configurable in BepInEx)."));
     GUILayout.EndScrollView(); GUILayout.EndArea(); GUI.DragWindow(new Rect(0f, 0f, window.width - 40f, 25f));

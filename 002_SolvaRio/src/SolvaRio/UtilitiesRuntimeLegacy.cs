@@ -29,15 +29,15 @@ internal static class NebulaBridge{private static readonly ConcurrentQueue<Actio
  public static void Install(){UtilitiesPlugin.IsMultiplayer=()=>NebulaModAPI.IsMultiplayerActive;UtilitiesPlugin.IsClient=()=>NebulaModAPI.IsMultiplayerActive&&NebulaModAPI.MultiplayerSession?.IsClient==true;NebulaModAPI.RegisterPackets(typeof(NebulaBridge).Assembly);
   StationSettings.InstallNebula(UtilitiesPlugin.Patches);
   UtilitiesPlugin.PublishSettings=Edited;UtilitiesPlugin.NetworkTick=MainThread;
-  PingNetwork401.Sender=Send;PingNetwork401.Identity=Identity;
+  PingNetwork.Sender=Send;PingNetwork.Identity=Identity;
   // Session state is reset on the main thread through Work, not on the event's thread.
-  NebulaModAPI.OnMultiplayerGameStarted+=()=>Work.Enqueue(()=>{UndoConstruction.Reset();UndoLedger.Clear();pendingUndo=0;PingNetwork401.Reset();Sync();});
+  NebulaModAPI.OnMultiplayerGameStarted+=()=>Work.Enqueue(()=>{UndoConstruction.Reset();UndoLedger.Clear();pendingUndo=0;PingNetwork.Reset();Sync();});
   NebulaModAPI.OnPlayerJoinedGame+=p=>Work.Enqueue(Sync);
   // The player id is read before queuing so the closure holds only an int.
   NebulaModAPI.OnPlayerLeftGame+=p=>{int id=p.PlayerId;Work.Enqueue(()=>{UndoConstruction.ForgetOwner(id);UndoLedger.Forget(id);});};
   // epoch, accepted and pendingUndo are cleared at once so late packets fail their epoch checks.
   // The heavier resets are queued.
-  NebulaModAPI.OnMultiplayerGameEnded+=()=>{epoch=null;accepted=null;pendingUndo=0;Work.Enqueue(()=>{UtilitiesPlugin.HostItems=UtilitiesPlugin.HostBuildings=null;StationPolicy455.EndNetwork();StackSettings.Apply();StationSettings.Apply();UndoConstruction.Reset();UndoLedger.Clear();PingNetwork401.Reset();});};
+  NebulaModAPI.OnMultiplayerGameEnded+=()=>{epoch=null;accepted=null;pendingUndo=0;Work.Enqueue(()=>{UtilitiesPlugin.HostItems=UtilitiesPlugin.HostBuildings=null;StationPolicy.EndNetwork();StackSettings.Apply();StationSettings.Apply();UndoConstruction.Reset();UndoLedger.Clear();PingNetwork.Reset();});};
  }
  private static Tuple<int,string> Identity(){var p=NebulaModAPI.IsMultiplayerActive?NebulaModAPI.MultiplayerSession?.LocalPlayer:null;return p==null?null:Tuple.Create((int)p.Id,p.Data?.Username??"Player");}
  /// <summary>
@@ -52,11 +52,11 @@ internal static class NebulaBridge{private static readonly ConcurrentQueue<Actio
  internal static void Import(BinaryReader reader){int schema=reader.ReadInt32();string build=reader.ReadString();var snap=new MultiplayerProtocol.StackSnapshot(reader.ReadString(),reader.ReadInt64(),reader.ReadInt32(),reader.ReadInt32(),reader.ReadInt32(),reader.ReadInt32(),reader.ReadSingle(),reader.ReadSingle(),reader.ReadInt32(),reader.ReadInt32());
   // A mismatched schema, build or invalid snapshot throws rather than applying partial settings.
   if(schema!=5||build!="1.0.0"||!MultiplayerProtocol.Valid(snap))throw new InvalidDataException("Utilities host settings/version mismatch");
-  StationPolicy455.AcceptHost(snap);
+  StationPolicy.AcceptHost(snap);
   epoch=snap.Epoch;accepted=snap;StationSettings.Host=snap;Work.Enqueue(()=>ApplySnapshot(snap));
  }
  private static UtilitiesStackPacket Snapshot(){
-  StationPolicy455.PrepareHost();
+  StationPolicy.PrepareHost();
   EnsureEpoch();int items=UtilitiesPlugin.Instance.materials.Value,buildings=UtilitiesPlugin.Instance.buildings.Value;
   // revision rises only when earlier values are known. For example, items going from 100 to 200
   // moves revision 0 to 1, while an epoch's first snapshot stays at 0.
@@ -67,7 +67,7 @@ internal static class NebulaBridge{private static readonly ConcurrentQueue<Actio
  /// Queued snapshots are checked again on the main thread. One whose revision is no longer the
  /// accepted one is dropped.
  /// </summary>
- private static void ApplySnapshot(MultiplayerProtocol.StackSnapshot snap){if(NebulaModAPI.IsMultiplayerActive&&UtilitiesPlugin.IsClient()&&snap.Epoch==epoch&&accepted!=null&&snap.Revision==accepted.Revision){StationPolicy455.AcceptHost(snap);UtilitiesPlugin.HostItems=snap.Items;UtilitiesPlugin.HostBuildings=snap.Buildings;StationSettings.Host=snap;StackSettings.Apply();StationSettings.Apply();}}
+ private static void ApplySnapshot(MultiplayerProtocol.StackSnapshot snap){if(NebulaModAPI.IsMultiplayerActive&&UtilitiesPlugin.IsClient()&&snap.Epoch==epoch&&accepted!=null&&snap.Revision==accepted.Revision){StationPolicy.AcceptHost(snap);UtilitiesPlugin.HostItems=snap.Items;UtilitiesPlugin.HostBuildings=snap.Buildings;StationSettings.Host=snap;StackSettings.Apply();StationSettings.Apply();}}
  private static void Edited(){if(!NebulaModAPI.IsMultiplayerActive||NebulaModAPI.MultiplayerSession?.IsServer!=true)return;Sync();}
  private static void Sync(){if(!NebulaModAPI.IsMultiplayerActive)return;var session=NebulaModAPI.MultiplayerSession;if(session==null)return;
   // A client asks the host for a snapshot and sends no values of its own.
@@ -126,12 +126,12 @@ internal static class NebulaBridge{private static readonly ConcurrentQueue<Actio
  /// </summary>
  private static void Send(AstralPingPacket401 packet){if(!NebulaModAPI.IsMultiplayerActive)return;var session=NebulaModAPI.MultiplayerSession;if(session==null||!session.IsGameLoaded)return;if(session.IsServer)session.Network.SendPacketToPlanet(packet,packet.PlanetId);else session.Network.SendPacket(packet);}
  internal static void Receive(AstralPingPacket401 packet,INebulaConnection conn){if(packet==null||packet.Schema!=401||packet.Build!="1.0.0"||!NebulaModAPI.IsMultiplayerActive)return;var copy=new AstralPingPacket401{Schema=packet.Schema,Build=packet.Build,PlanetId=packet.PlanetId,X=packet.X,Y=packet.Y,Z=packet.Z,Sender=packet.Sender,Name=packet.Name};if(Work.Count<128)Work.Enqueue(()=>ReceiveMain(copy,conn));}
- private static void ReceiveMain(AstralPingPacket401 packet,INebulaConnection conn){var session=NebulaModAPI.MultiplayerSession;if(!NebulaModAPI.IsMultiplayerActive||session?.IsGameLoaded!=true)return;var planet=GameMain.galaxy?.PlanetById(packet.PlanetId);if(planet==null||!PingNetwork401.Valid(packet,planet.realRadius))return;
+ private static void ReceiveMain(AstralPingPacket401 packet,INebulaConnection conn){var session=NebulaModAPI.MultiplayerSession;if(!NebulaModAPI.IsMultiplayerActive||session?.IsGameLoaded!=true)return;var planet=GameMain.galaxy?.PlanetById(packet.PlanetId);if(planet==null||!PingNetwork.Valid(packet,planet.realRadius))return;
   // The host overwrites Sender and Name with its own record and requires the sender to be on that
   // planet. It also applies a rate limit before relaying to everyone else there.
-  if(session.IsServer){var player=Player(conn);if(player?.Data==null||player.Data.LocalPlanetId!=packet.PlanetId||!PingNetwork401.AcceptRate(player.Id,DateTime.UtcNow.Ticks))return;packet.Sender=player.Id;packet.Name=AstralPingPacket401.CleanName(player.Data.Username);session.Network.SendToMatching(packet,p=>p.Connection!=conn&&p.Data?.LocalPlanetId==packet.PlanetId);}
+  if(session.IsServer){var player=Player(conn);if(player?.Data==null||player.Data.LocalPlanetId!=packet.PlanetId||!PingNetwork.AcceptRate(player.Id,DateTime.UtcNow.Ticks))return;packet.Sender=player.Id;packet.Name=AstralPingPacket401.CleanName(player.Data.Username);session.Network.SendToMatching(packet,p=>p.Connection!=conn&&p.Data?.LocalPlanetId==packet.PlanetId);}
   else if(!FromServer(conn))return;
   // Incoming is capped at 32, and pings past that are dropped.
-  if(PingNetwork401.Incoming.Count<32)PingNetwork401.Incoming.Enqueue(packet);
+  if(PingNetwork.Incoming.Count<32)PingNetwork.Incoming.Enqueue(packet);
  }
 }}

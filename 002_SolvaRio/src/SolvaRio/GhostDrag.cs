@@ -5,18 +5,18 @@ using System.Reflection;
 using System.Reflection.Emit;
 using HarmonyLib;
 using UnityEngine;
-namespace SolvaRio{internal static class GhostDrag403{private static readonly FieldInfo Factory=AccessTools.Field(typeof(BuildTool),"factory");private static readonly FieldInfo BeltSlots=AccessTools.Field(typeof(BuildTool_Click),"belt_slots");private static readonly MethodInfo ObjectPose=AccessTools.Method(typeof(BuildTool),"GetObjectPose");internal static void Install(Harmony h){h.Patch(AccessTools.Method(typeof(BuildTool_Click),"MatchInserter"),transpiler:new HarmonyMethod(typeof(GhostDrag403),"MatchPending"){priority=0});}
+namespace SolvaRio{internal static class GhostDrag{private static readonly FieldInfo Factory=AccessTools.Field(typeof(BuildTool),"factory");private static readonly FieldInfo BeltSlots=AccessTools.Field(typeof(BuildTool_Click),"belt_slots");private static readonly MethodInfo ObjectPose=AccessTools.Method(typeof(BuildTool),"GetObjectPose");internal static void Install(Harmony h){h.Patch(AccessTools.Method(typeof(BuildTool_Click),"MatchInserter"),transpiler:new HarmonyMethod(typeof(GhostDrag),"MatchPending"){priority=0});}
  /// <summary>
  /// Attaches only to a planned belt (negative id) that still exists and has a belt port, and only
  /// when port indexes slots. Slot poses are local to the belt, so they are turned into world space:
  /// position = belt position + belt rotation * slot position.
  /// </summary>
- internal static bool Resolve(PlanetFactory factory,int id,int port,Pose beltPose,Pose[] slots,ref Vector3 position,ref Quaternion rotation,ref int objectId,ref int targetSlot,ref int offset,ref bool found){if(!(GhostSorters401.Enabled&&id<0&&GhostSorters401.Exists(factory,id)&&slots!=null&&port>=0&&port<slots.Length)||!GhostSorters401.HasBeltPort(factory,id))return false;position=beltPose.position+beltPose.rotation*slots[port].position;rotation=beltPose.rotation*slots[port].rotation;objectId=id;targetSlot=-1;offset=0;found=true;return true;}
+ internal static bool Resolve(PlanetFactory factory,int id,int port,Pose beltPose,Pose[] slots,ref Vector3 position,ref Quaternion rotation,ref int objectId,ref int targetSlot,ref int offset,ref bool found){if(!(GhostSorters.Enabled&&id<0&&GhostSorters.Exists(factory,id)&&slots!=null&&port>=0&&port<slots.Length)||!GhostSorters.HasBeltPort(factory,id))return false;position=beltPose.position+beltPose.rotation*slots[port].position;rotation=beltPose.rotation*slots[port].rotation;objectId=id;targetSlot=-1;offset=0;found=true;return true;}
  /// <summary>
  /// Returns without touching the ref outputs unless the plugin is ready, the feature is on and the
  /// id is negative. In those cases the game's own result stands.
  /// </summary>
- private static void PendingBelt(BuildTool_Click tool,int id,int port,ref Vector3 position,ref Quaternion rotation,ref int objectId,ref int targetSlot,ref int offset,ref bool found){if(!(UtilitiesPlugin.Ready&&GhostSorters401.Enabled)||id>=0)return;var factory=(PlanetFactory)Factory.GetValue(tool);if(!GhostSorters401.Exists(factory,id))return;Resolve(factory,id,port,(Pose)ObjectPose.Invoke(tool,new object[]{id}),(Pose[])BeltSlots.GetValue(tool),ref position,ref rotation,ref objectId,ref targetSlot,ref offset,ref found);}
+ private static void PendingBelt(BuildTool_Click tool,int id,int port,ref Vector3 position,ref Quaternion rotation,ref int objectId,ref int targetSlot,ref int offset,ref bool found){if(!(UtilitiesPlugin.Ready&&GhostSorters.Enabled)||id>=0)return;var factory=(PlanetFactory)Factory.GetValue(tool);if(!GhostSorters.Exists(factory,id))return;Resolve(factory,id,port,(Pose)ObjectPose.Invoke(tool,new object[]{id}),(Pose[])BeltSlots.GetValue(tool),ref position,ref rotation,ref objectId,ref targetSlot,ref offset,ref found);}
  /// <summary>
  /// A local can arrive as a LocalBuilder, a byte or an int operand, so all three forms are compared
  /// with the index.
@@ -34,7 +34,7 @@ namespace SolvaRio{internal static class GhostDrag403{private static readonly Fi
   var list=new List<CodeInstruction>{new CodeInstruction(OpCodes.Ldarg_0),new CodeInstruction(OpCodes.Ldloc_S,code[i].operand),new CodeInstruction(OpCodes.Ldloc_S,(byte)18)};
   // Addresses of locals 8, 9, 10, 12, 13 and 14 fill the six ref outputs in order.
   foreach(int index in new[]{8,9,10,12,13,14})list.Add(new CodeInstruction(OpCodes.Ldloca_S,(byte)index));
-  list.Add(new CodeInstruction(OpCodes.Call,typeof(GhostDrag403).GetMethod("PendingBelt",BindingFlags.NonPublic|BindingFlags.Static)));
+  list.Add(new CodeInstruction(OpCodes.Call,typeof(GhostDrag).GetMethod("PendingBelt",BindingFlags.NonPublic|BindingFlags.Static)));
   // Skips the inserted call and the matched instructions so the scan resumes after them.
   code.InsertRange(i+3,list);i+=list.Count+3;matches++;
  }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace SolvaRio;
 
-internal static class GhostSorters401 {
+internal static class GhostSorters {
     private static ConfigEntry<bool> enabled;
     private static readonly FieldInfo Factory = AccessTools.Field(typeof(BuildTool), "factory");
     private static readonly FieldInfo Start = AccessTools.Field(typeof(BuildTool_Inserter), "startObjectId");
@@ -30,9 +30,9 @@ internal static class GhostSorters401 {
         enabled = config.Bind("Construction", "GhostSorterConnections", true,
             "Allow sorter endpoints on pending buildings and belts. Native inventory, reach and collision checks remain active.");
         h.Patch(AccessTools.Method(typeof(BuildTool_Inserter), "DeterminePreviews"),
-            prefix: new HarmonyMethod(typeof(GhostSorters401), nameof(Preview)) { priority = 800 });
+            prefix: new HarmonyMethod(typeof(GhostSorters), nameof(Preview)) { priority = 800 });
         h.Patch(AccessTools.Method(typeof(BuildTool_Inserter), "CheckBuildConditions"),
-            transpiler: new HarmonyMethod(typeof(GhostSorters401), nameof(ColliderIds)) { priority = 0 });
+            transpiler: new HarmonyMethod(typeof(GhostSorters), nameof(ColliderIds)) { priority = 0 });
     }
     internal static bool Enabled => enabled == null || enabled.Value;
 
@@ -210,11 +210,11 @@ internal static class GhostSorters401 {
         foreach (var instruction in list) {
             if (instruction.Calls(objId)) {
                 instruction.opcode = OpCodes.Call;
-                instruction.operand = AccessTools.Method(typeof(GhostSorters401), nameof(SignedCollider));
+                instruction.operand = AccessTools.Method(typeof(GhostSorters), nameof(SignedCollider));
                 ids++;
             } else if (instruction.Calls(objType)) {
                 instruction.opcode = OpCodes.Call;
-                instruction.operand = AccessTools.Method(typeof(GhostSorters401), nameof(ColliderType));
+                instruction.operand = AccessTools.Method(typeof(GhostSorters), nameof(ColliderType));
                 types++;
             }
         }

@@ -9,7 +9,7 @@ namespace SolvaRio
     /// <summary>
     /// Adds a logistics button to the new-game galaxy screen.
     /// </summary>
-    public sealed class LogisticsMenu456 : MonoBehaviour
+    public sealed class LogisticsMenu : MonoBehaviour
     {
         UIGalaxySelect window;
         RectTransform anchor, rect;
@@ -17,16 +17,16 @@ namespace SolvaRio
         internal static void Install(Harmony h)
         {
             // Runs last and after the listed Harmony IDs, so it sees the layout those mods leave.
-            h.Patch(AccessTools.Method(typeof(UIGalaxySelect), "_OnOpen"), postfix: new HarmonyMethod(typeof(LogisticsMenu456), nameof(Open)) { priority = Priority.Last, after = new[] { "com.jose.modjose.genesistest", "org.LoShin.GenesisBook", "dsp.galactic-scale.2" } });
-            h.Patch(AccessTools.Method(typeof(UIGalaxySelect), "_OnClose"), postfix: new HarmonyMethod(typeof(LogisticsMenu456), nameof(Close)));
+            h.Patch(AccessTools.Method(typeof(UIGalaxySelect), "_OnOpen"), postfix: new HarmonyMethod(typeof(LogisticsMenu), nameof(Open)) { priority = Priority.Last, after = new[] { "com.jose.modjose.genesistest", "org.LoShin.GenesisBook", "dsp.galactic-scale.2" } });
+            h.Patch(AccessTools.Method(typeof(UIGalaxySelect), "_OnClose"), postfix: new HarmonyMethod(typeof(LogisticsMenu), nameof(Close)));
         }
         static void Open(UIGalaxySelect __instance)
         {
             // Includes inactive children so that reopening the screen reuses the button instead of
             // adding another.
-            var instance = __instance.GetComponentsInChildren<LogisticsMenu456>(true).FirstOrDefault();
+            var instance = __instance.GetComponentsInChildren<LogisticsMenu>(true).FirstOrDefault();
             if (instance != null) { instance.Configure(__instance); return; }
-            var go = new GameObject("utilities-logistics-new-game", typeof(RectTransform), typeof(Image), typeof(Button), typeof(LogisticsMenu456));
+            var go = new GameObject("utilities-logistics-new-game", typeof(RectTransform), typeof(Image), typeof(Button), typeof(LogisticsMenu));
             go.transform.SetParent(__instance.startButtonRect.parent, false);
             go.GetComponent<Image>().color = new Color(.13f, .38f, .49f, .98f);
             var child = new GameObject("caption", typeof(RectTransform), typeof(Text)); child.transform.SetParent(go.transform, false);
@@ -35,7 +35,7 @@ namespace SolvaRio
             // Stretches the label over the whole button.
             text.rectTransform.anchorMin = Vector2.zero; text.rectTransform.anchorMax = Vector2.one; text.rectTransform.offsetMin = text.rectTransform.offsetMax = Vector2.zero;
             go.GetComponent<Button>().onClick.AddListener(() => { UtilitiesPlugin.Instance?.OpenLogisticsMenu(); });
-            go.GetComponent<LogisticsMenu456>().Configure(__instance);
+            go.GetComponent<LogisticsMenu>().Configure(__instance);
         }
         /// <summary>
         /// Closing the galaxy screen also closes the plugin's panel.

@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 
 namespace SolvaRio
 {
-    internal static class SafeStackLimits43
+    internal static class SafeStackLimits
     {
         /// <summary>
         /// A weak table, so tracking never keeps a storage alive.
@@ -20,8 +20,8 @@ namespace SolvaRio
             // Only AddItem overloads with at least four parameters are patched. Methods without
             // the matched pattern stay unchanged.
             foreach (var m in typeof(StorageComponent).GetMethods().Where(m => m.Name.StartsWith("AddItem", StringComparison.Ordinal) && m.GetParameters().Length >= 4))
-                h.Patch(original: m, transpiler: new HarmonyMethod(typeof(SafeStackLimits43), nameof(Capacities)));
-            h.Patch(AccessTools.Method(typeof(StorageComponent), "NotifyStorageChange"), postfix: new HarmonyMethod(typeof(SafeStackLimits43), nameof(Changed)));
+                h.Patch(original: m, transpiler: new HarmonyMethod(typeof(SafeStackLimits), nameof(Capacities)));
+            h.Patch(AccessTools.Method(typeof(StorageComponent), "NotifyStorageChange"), postfix: new HarmonyMethod(typeof(SafeStackLimits), nameof(Changed)));
         }
         internal static void Track(StorageComponent s)
         {
@@ -74,7 +74,7 @@ namespace SolvaRio
             {
                 if (!code[i].IsLdloc(null) || code[i + 1].opcode != OpCodes.Ldarg_0 || !code[i + 2].LoadsField(AccessTools.Field(typeof(StorageComponent), "grids")) ||
                     !code[i + 3].IsLdloc(null) || code[i + 4].opcode != OpCodes.Ldelema || !(code[i + 5].operand is System.Reflection.FieldInfo f) || f.Name != "count" || f.DeclaringType != typeof(StorageComponent.GRID) || code[i + 6].opcode != OpCodes.Sub) continue;
-                var patch = new[]{ new CodeInstruction(OpCodes.Ldarg_0), new CodeInstruction(code[i+3].opcode, code[i+3].operand), new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(SafeStackLimits43), nameof(Capacity))), Store(code[i]) };
+                var patch = new[]{ new CodeInstruction(OpCodes.Ldarg_0), new CodeInstruction(code[i+3].opcode, code[i+3].operand), new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(SafeStackLimits), nameof(Capacity))), Store(code[i]) };
                 // Labels move to the first inserted instruction, so jumps to the original load
                 // also run the patch. The index then skips past both the inserted and matched
                 // code.

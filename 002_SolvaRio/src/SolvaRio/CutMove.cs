@@ -10,7 +10,7 @@ using UnityEngine;
 namespace SolvaRio;
 // Ctrl+X selects; Ctrl+V copies, dismantles through the game, then opens normal paste.
 // Buildings are removed over several frames; refunds therefore follow the game.
-internal static class CutMove45 {
+internal static class CutMove {
   /// <summary>
   /// Read by reflection from the copy tool's private state. Positive ids are entities and negative
   /// ids are prebuilds, the same sign rule that Alive and Entry use.
@@ -27,7 +27,7 @@ internal static class CutMove45 {
   static Job job;
   internal static void Install(Harmony h, ConfigFile config) {
     enabled = config.Bind("Construction", "CutAndPaste", true, "Ctrl+X selects buildings with the native blueprint tool. Ctrl+V cuts into the clipboard using native dismantling/refunds, then opens native paste. Escape cancels selection; after cutting, items are refunded and the blueprint remains on the clipboard. Maximum 512 objects.");
-    h.Patch(AccessTools.Method(typeof(BuildTool_BlueprintCopy), "UseToPasteNow"), prefix: new HarmonyMethod(typeof(CutMove45), nameof(ToPaste)) { priority = 800 });
+    h.Patch(AccessTools.Method(typeof(BuildTool_BlueprintCopy), "UseToPasteNow"), prefix: new HarmonyMethod(typeof(CutMove), nameof(ToPaste)) { priority = 800 });
   }
   static void Tip(string s) { UIRealtimeTip.Popup(L10n.Text(s), true, 0); }
   /// <summary>

@@ -8,7 +8,7 @@ using UnityEngine.UI;
 
 namespace SolvaRio
 {
-public sealed class GasEquator45 : MonoBehaviour
+public sealed class GasEquator : MonoBehaviour
 {
     static ConfigEntry<bool> visible;
     internal static void Configure(ConfigFile config)
