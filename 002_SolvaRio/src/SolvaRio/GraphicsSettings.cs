@@ -82,12 +82,11 @@ public sealed class GraphicsSettings : MonoBehaviour
     /// </summary>
     internal static Values Preset(int id)
     {
-        var v=new Values{texture=0,aa=id==3?4:0,aniso=id==3?2:0,fps=0,
+        return new Values{texture=0,aa=id==3?4:0,aniso=id==3?2:0,fps=0,
             resolution=id==2?50:id==1?85:100,
             lod=id==2?.15f:id==1?.65f:2f,shadowDistance=id==3?400:0,
             shadows=id==3,vsync=false,post=id==3,ssao=id==3,fxaa=id==3,bloom=id==3?2:0,dof=id==3?1:0,
             clouds=id==3,nephogram=id==3,vegetation=id!=2,swarm=id!=2,effectDistance=id==2?60f:id==1?200f:0f};
-        return v;
     }
 
     void Awake()

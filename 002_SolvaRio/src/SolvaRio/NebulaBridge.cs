@@ -48,10 +48,10 @@ internal static class NebulaBridge{private static readonly ConcurrentQueue<Actio
  /// Field order and types must match Import exactly, and schema 5 and build "1.0.0" must agree on
  /// both ends.
  /// </summary>
- internal static void Export(BinaryWriter writer){Snapshot();writer.Write(5);writer.Write("1.0.0");writer.Write(epoch);writer.Write(revision);writer.Write(UtilitiesPlugin.Instance.materials.Value);writer.Write(UtilitiesPlugin.Instance.buildings.Value);writer.Write(StationSettings.PSlots);writer.Write(StationSettings.SSlots);writer.Write(StationSettings.PFactor);writer.Write(StationSettings.SFactor);writer.Write(StationSettings.Drones);writer.Write(StationSettings.Vessels);}
+ internal static void Export(BinaryWriter writer){Snapshot();writer.Write(MultiplayerProtocol.Schema);writer.Write(MultiplayerProtocol.Build);writer.Write(epoch);writer.Write(revision);writer.Write(UtilitiesPlugin.Instance.materials.Value);writer.Write(UtilitiesPlugin.Instance.buildings.Value);writer.Write(StationSettings.PSlots);writer.Write(StationSettings.SSlots);writer.Write(StationSettings.PFactor);writer.Write(StationSettings.SFactor);writer.Write(StationSettings.Drones);writer.Write(StationSettings.Vessels);}
  internal static void Import(BinaryReader reader){int schema=reader.ReadInt32();string build=reader.ReadString();var snap=new MultiplayerProtocol.StackSnapshot(reader.ReadString(),reader.ReadInt64(),reader.ReadInt32(),reader.ReadInt32(),reader.ReadInt32(),reader.ReadInt32(),reader.ReadSingle(),reader.ReadSingle(),reader.ReadInt32(),reader.ReadInt32());
   // A mismatched schema, build or invalid snapshot throws rather than applying partial settings.
-  if(schema!=5||build!="1.0.0"||!MultiplayerProtocol.Valid(snap))throw new InvalidDataException("Utilities host settings/version mismatch");
+  if(schema!=MultiplayerProtocol.Schema||build!=MultiplayerProtocol.Build||!MultiplayerProtocol.Valid(snap))throw new InvalidDataException("Utilities host settings/version mismatch");
   StationPolicy.AcceptHost(snap);
   epoch=snap.Epoch;accepted=snap;StationSettings.Host=snap;Work.Enqueue(()=>ApplySnapshot(snap));
  }
@@ -61,7 +61,7 @@ internal static class NebulaBridge{private static readonly ConcurrentQueue<Actio
   // revision rises only when earlier values are known. For example, items going from 100 to 200
   // moves revision 0 to 1, while an epoch's first snapshot stays at 0.
   if(lastItems!=items||lastBuildings!=buildings||lastStation!=StationSettings.Key){if(lastItems>=0)revision++;lastItems=items;lastBuildings=buildings;lastStation=StationSettings.Key;StackSettings.Apply();StationSettings.Apply();}
-  return new UtilitiesStackPacket{Build="1.0.0",Epoch=epoch,Revision=revision,Items=UtilitiesPlugin.Instance.materials.Value,Buildings=UtilitiesPlugin.Instance.buildings.Value,PlanetSlots=StationSettings.PSlots,StarSlots=StationSettings.SSlots,PlanetFactor=StationSettings.PFactor,StarFactor=StationSettings.SFactor,Drones=StationSettings.Drones,Vessels=StationSettings.Vessels};
+  return new UtilitiesStackPacket{Build=MultiplayerProtocol.Build,Epoch=epoch,Revision=revision,Items=UtilitiesPlugin.Instance.materials.Value,Buildings=UtilitiesPlugin.Instance.buildings.Value,PlanetSlots=StationSettings.PSlots,StarSlots=StationSettings.SSlots,PlanetFactor=StationSettings.PFactor,StarFactor=StationSettings.SFactor,Drones=StationSettings.Drones,Vessels=StationSettings.Vessels};
  }
  /// <summary>
  /// Queued snapshots are checked again on the main thread. One whose revision is no longer the
@@ -71,7 +71,7 @@ internal static class NebulaBridge{private static readonly ConcurrentQueue<Actio
  private static void Edited(){if(!NebulaModAPI.IsMultiplayerActive||NebulaModAPI.MultiplayerSession?.IsServer!=true)return;Sync();}
  private static void Sync(){if(!NebulaModAPI.IsMultiplayerActive)return;var session=NebulaModAPI.MultiplayerSession;if(session==null)return;
   // A client asks the host for a snapshot and sends no values of its own.
-  if(session.IsServer)session.Network.SendPacket(Snapshot());else session.Network.SendPacket(new UtilitiesStackPacket{Build="1.0.0",Epoch=epoch,Request=true});
+  if(session.IsServer)session.Network.SendPacket(Snapshot());else session.Network.SendPacket(new UtilitiesStackPacket{Build=MultiplayerProtocol.Build,Epoch=epoch,Request=true});
  }
  /// <summary>
  /// Players are read by reflection. A connection still syncing also counts as a player.
@@ -79,7 +79,7 @@ internal static class NebulaBridge{private static readonly ConcurrentQueue<Actio
  internal static INebulaPlayer Player(INebulaConnection conn){var session=NebulaModAPI.MultiplayerSession;if(session==null||!session.IsServer||conn==null)return null;var prop=AccessTools.Property(session.Network.GetType(),"Players");var players=prop?.GetValue(session.Network,null) as ConcurrentPlayerCollection;return players?.Get(conn,EConnectionStatus.Connected)??players?.Get(conn,EConnectionStatus.Syncing);}
  internal static void RefreshRemoteStacks(){var session=NebulaModAPI.MultiplayerSession;if(!NebulaModAPI.IsMultiplayerActive||session==null||!session.IsServer)return;var prop=AccessTools.Property(session.Network.GetType(),"Players");var players=prop?.GetValue(session.Network,null) as ConcurrentPlayerCollection;if(players==null)return;foreach(var data in players.GetAllPlayerData()){var mecha=data?.Mecha;if(mecha==null)continue;StackSettings.Refresh(mecha.Inventory);StackSettings.Refresh(mecha.ReactorStorage);StackSettings.Refresh(mecha.WarpStorage);}}
  private static bool FromServer(INebulaConnection conn){var session=NebulaModAPI.MultiplayerSession;if(session==null||!session.IsClient||conn==null)return false;var field=AccessTools.Field(session.Network.GetType(),"serverConnection");return field!=null&&field.GetValue(session.Network)==conn;}
- internal static void Stack(UtilitiesStackPacket packet,INebulaConnection conn){if(packet==null||packet.Build!="1.0.0"||!NebulaModAPI.IsMultiplayerActive)return;
+ internal static void Stack(UtilitiesStackPacket packet,INebulaConnection conn){if(packet==null||packet.Build!=MultiplayerProtocol.Build||!NebulaModAPI.IsMultiplayerActive)return;
   // Player(conn) is checked again when the reply runs, since the player may have left meanwhile.
   if(IsServer){if(packet.Request&&Player(conn)!=null)Work.Enqueue(()=>{if(NebulaModAPI.IsMultiplayerActive&&IsServer&&Player(conn)!=null)conn.SendPacket(Snapshot());});return;}
   // accepted is updated here, before the main thread applies it, so an older packet arriving later
@@ -100,18 +100,18 @@ internal static class NebulaBridge{private static readonly ConcurrentQueue<Actio
  /// <summary>
  /// Only one undo may be outstanding. The host runs its own request locally with a null connection.
  /// </summary>
- internal static void RequestUndo(int planet){if(!UtilitiesPlugin.NetworkReady)return;var session=NebulaModAPI.MultiplayerSession;if(!NebulaModAPI.IsMultiplayerActive||session==null||!session.IsGameLoaded||!MultiplayerProtocol.ValidEpoch(epoch)){UIRealtimeTip.Popup(L10n.Text("Essentials: waiting for multiplayer settings."),true);return;}if(pendingUndo!=0)return;pendingUndo=++sequence;pendingAt=Time.unscaledTime;var request=new UtilitiesUndoPacket{Build="1.0.0",Epoch=epoch,Sequence=sequence,PlanetId=planet};if(session.IsServer)Work.Enqueue(()=>RunUndo(request,null));else session.Network.SendPacket(request);}
+ internal static void RequestUndo(int planet){if(!UtilitiesPlugin.NetworkReady)return;var session=NebulaModAPI.MultiplayerSession;if(!NebulaModAPI.IsMultiplayerActive||session==null||!session.IsGameLoaded||!MultiplayerProtocol.ValidEpoch(epoch)){UIRealtimeTip.Popup(L10n.Text("Essentials: waiting for multiplayer settings."),true);return;}if(pendingUndo!=0)return;pendingUndo=++sequence;pendingAt=Time.unscaledTime;var request=new UtilitiesUndoPacket{Build=MultiplayerProtocol.Build,Epoch=epoch,Sequence=sequence,PlanetId=planet};if(session.IsServer)Work.Enqueue(()=>RunUndo(request,null));else session.Network.SendPacket(request);}
  /// <summary>
  /// The packet is copied before queuing, and requests are dropped once Work holds 128 actions.
  /// </summary>
- internal static void Undo(UtilitiesUndoPacket packet,INebulaConnection conn){if(packet==null||packet.Build!="1.0.0"||packet.Epoch!=epoch||packet.Sequence<=0||!NebulaModAPI.IsMultiplayerActive||!IsServer||Player(conn)==null)return;var copy=new UtilitiesUndoPacket{Build=packet.Build,Epoch=packet.Epoch,Sequence=packet.Sequence,PlanetId=packet.PlanetId};if(Work.Count<128)Work.Enqueue(()=>RunUndo(copy,conn));}
+ internal static void Undo(UtilitiesUndoPacket packet,INebulaConnection conn){if(packet==null||packet.Build!=MultiplayerProtocol.Build||packet.Epoch!=epoch||packet.Sequence<=0||!NebulaModAPI.IsMultiplayerActive||!IsServer||Player(conn)==null)return;var copy=new UtilitiesUndoPacket{Build=packet.Build,Epoch=packet.Epoch,Sequence=packet.Sequence,PlanetId=packet.PlanetId};if(Work.Count<128)Work.Enqueue(()=>RunUndo(copy,conn));}
  private static void RunUndo(UtilitiesUndoPacket packet,INebulaConnection conn){var session=NebulaModAPI.MultiplayerSession;if(!NebulaModAPI.IsMultiplayerActive||session?.IsServer!=true||!session.IsGameLoaded||packet.Epoch!=epoch)return;var player=conn==null?null:Player(conn);if(conn!=null&&player==null)return;
   // Owner and planet come from the host's own record of the player, not the packet. PlanetId only
   // has to agree with it.
   int owner=player==null?session.LocalPlayer.Id:player.Id,planet=player==null?(GameMain.localPlanet?.id??0):(player.Data?.LocalPlanetId??0);if(planet!=packet.PlanetId||!UndoLedger.Accept(owner,packet.Sequence))return;
   var factory=GameMain.galaxy?.PlanetById(planet)?.factory;
   // Replies are tied to this epoch, so results from an ended session are never sent.
-  var sessionEpoch=epoch;string reason;Action<string> reply=m=>{if(epoch!=sessionEpoch)return;var result=new UtilitiesUndoResult{Build="1.0.0",Epoch=sessionEpoch,Sequence=packet.Sequence,Message=m};if(conn==null)ResultLocal(result);else if(Player(conn)!=null)conn.SendPacket(result);};
+  var sessionEpoch=epoch;string reason;Action<string> reply=m=>{if(epoch!=sessionEpoch)return;var result=new UtilitiesUndoResult{Build=MultiplayerProtocol.Build,Epoch=sessionEpoch,Sequence=packet.Sequence,Message=m};if(conn==null)ResultLocal(result);else if(Player(conn)!=null)conn.SendPacket(result);};
   if(factory==null)reply("Undo: planet factory is not loaded on host.");
   else if(!NebulaDismantle.Ready(out reason))reply(reason);
   else UndoConstruction.BeginUndo(factory,owner,(f,id)=>NebulaDismantle.Execute(f,id,owner,conn),reply,()=>NebulaModAPI.IsMultiplayerActive&&epoch==sessionEpoch&&(conn!=null?Player(conn)?.Data?.LocalPlanetId==planet:GameMain.localPlanet?.id==planet));
@@ -120,12 +120,12 @@ internal static class NebulaBridge{private static readonly ConcurrentQueue<Actio
  /// <summary>
  /// Only the reply to the outstanding sequence is shown, cut to 250 characters.
  /// </summary>
- private static void ResultLocal(UtilitiesUndoResult result){if(result.Build=="1.0.0"&&result.Epoch==epoch&&result.Sequence==pendingUndo){pendingUndo=0;UIRealtimeTip.Popup(L10n.Text((result.Message??"Undo response received.").Substring(0,Math.Min(250,(result.Message??"Undo response received.").Length))),true);}}
+ private static void ResultLocal(UtilitiesUndoResult result){if(result.Build==MultiplayerProtocol.Build&&result.Epoch==epoch&&result.Sequence==pendingUndo){pendingUndo=0;UIRealtimeTip.Popup(L10n.Text((result.Message??"Undo response received.").Substring(0,Math.Min(250,(result.Message??"Undo response received.").Length))),true);}}
  /// <summary>
  /// The host sends to the planet directly. A client sends to the host, which relays it.
  /// </summary>
  private static void Send(AstralPingPacket401 packet){if(!NebulaModAPI.IsMultiplayerActive)return;var session=NebulaModAPI.MultiplayerSession;if(session==null||!session.IsGameLoaded)return;if(session.IsServer)session.Network.SendPacketToPlanet(packet,packet.PlanetId);else session.Network.SendPacket(packet);}
- internal static void Receive(AstralPingPacket401 packet,INebulaConnection conn){if(packet==null||packet.Schema!=401||packet.Build!="1.0.0"||!NebulaModAPI.IsMultiplayerActive)return;var copy=new AstralPingPacket401{Schema=packet.Schema,Build=packet.Build,PlanetId=packet.PlanetId,X=packet.X,Y=packet.Y,Z=packet.Z,Sender=packet.Sender,Name=packet.Name};if(Work.Count<128)Work.Enqueue(()=>ReceiveMain(copy,conn));}
+ internal static void Receive(AstralPingPacket401 packet,INebulaConnection conn){if(packet==null||packet.Schema!=401||packet.Build!=MultiplayerProtocol.Build||!NebulaModAPI.IsMultiplayerActive)return;var copy=new AstralPingPacket401{Schema=packet.Schema,Build=packet.Build,PlanetId=packet.PlanetId,X=packet.X,Y=packet.Y,Z=packet.Z,Sender=packet.Sender,Name=packet.Name};if(Work.Count<128)Work.Enqueue(()=>ReceiveMain(copy,conn));}
  private static void ReceiveMain(AstralPingPacket401 packet,INebulaConnection conn){var session=NebulaModAPI.MultiplayerSession;if(!NebulaModAPI.IsMultiplayerActive||session?.IsGameLoaded!=true)return;var planet=GameMain.galaxy?.PlanetById(packet.PlanetId);if(planet==null||!PingNetwork.Valid(packet,planet.realRadius))return;
   // The host overwrites Sender and Name with its own record and requires the sender to be on that
   // planet. It also applies a rate limit before relaying to everyone else there.

@@ -244,7 +244,7 @@ namespace SolvaRio
         public string Name { get; set; }
         public AstralPingPacket401() { }
         public AstralPingPacket401(int planet, Vector3 point, int sender, string name)
-        { Schema = 401; Build = "1.0.0"; PlanetId = planet; X = point.x; Y = point.y; Z = point.z; Sender = sender; Name = CleanName(name); }
+        { Schema = 401; Build = MultiplayerProtocol.Build; PlanetId = planet; X = point.x; Y = point.y; Z = point.z; Sender = sender; Name = CleanName(name); }
         /// <summary>
         /// A null name becomes "Player", line breaks become spaces, and the result is cut to 32
         /// characters.
@@ -263,7 +263,7 @@ namespace SolvaRio
         internal static Func<System.Tuple<int, string>> Identity;
         internal static bool Valid(AstralPingPacket401 packet, float radius)
         {
-            if (packet == null || packet.Schema != 401 || packet.Build != "1.0.0" || packet.PlanetId <= 0 || radius <= 0) return false;
+            if (packet == null || packet.Schema != 401 || packet.Build != MultiplayerProtocol.Build || packet.PlanetId <= 0 || radius <= 0) return false;
             // Summing the coordinates catches a NaN or infinity in any of them, since +∞ + −∞ is
             // also NaN.
             double x = packet.X, y = packet.Y, z = packet.Z; if (double.IsNaN(x + y + z) || double.IsInfinity(x + y + z)) return false;
@@ -351,8 +351,7 @@ namespace SolvaRio
         }
         private static void Line(Vector2 a, Vector2 b, float width)
         {
-            // 57.29578 converts radians to degrees.
-            Matrix4x4 old = GUI.matrix; float angle = Mathf.Atan2(b.y - a.y, b.x - a.x) * 57.29578f;
+            Matrix4x4 old = GUI.matrix; float angle = Mathf.Atan2(b.y - a.y, b.x - a.x) * Mathf.Rad2Deg;
             GUIUtility.RotateAroundPivot(angle, a); GUI.DrawTexture(new Rect(a.x, a.y - width * .5f, (b - a).magnitude, width), Texture2D.whiteTexture); GUI.matrix = old;
         }
         internal static Vector2 Edge(Vector2 direction, float width, float height)

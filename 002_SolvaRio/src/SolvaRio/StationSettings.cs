@@ -165,28 +165,28 @@ namespace SolvaRio {
             if (s.isStellar) Fleet(s);
             // Before any capacity has been applied, the unmultiplied native capacity plus
             // researched extra counts as the old default.
-            int target = TargetSlots(s.isStellar), old = s.storage.Length, baseCap = (Base(s.isStellar)?.capacity ?? 10000) + Extra(s.isStellar), target2 = Capacity(s.isStellar);
+            int target = TargetSlots(s.isStellar), old = s.storage.Length, baseCap = (Base(s.isStellar)?.capacity ?? 10000) + Extra(s.isStellar), targetCapacity = Capacity(s.isStellar);
             State st = States.GetOrCreateValue(s); int oldTarget = st.capacity > 0 ? st.capacity : baseCap;
             // Loaded stations keep their saved slot count. A shrink is abandoned, keeping the old
             // length, when any drone or ship is working or a slot past the target holds an item,
             // count, inc or order.
             if (st.imported) target = old; if (target < old) {
-                bool safe = s.workDroneCount > 0 || s.workShipCount > 0;
-                for (int i = target; i < old; i++) if (safe || s.storage[i].itemId != 0 || s.storage[i].count != 0 || s.storage[i].inc != 0 || s.storage[i].localOrder != 0 || s.storage[i].remoteOrder != 0) { target = old; break; }
+                bool busy = s.workDroneCount > 0 || s.workShipCount > 0;
+                for (int i = target; i < old; i++) if (busy || s.storage[i].itemId != 0 || s.storage[i].count != 0 || s.storage[i].inc != 0 || s.storage[i].localOrder != 0 || s.storage[i].remoteOrder != 0) { target = old; break; }
             }
             if (target != old) { Array.Resize(ref s.storage, target); Array.Resize(ref s.priorityLocks, target); s.localPairs = null; s.remotePairs = null; s.localPairCount = 0; s.remotePairOffsets = null; }
             for (int i = 0; i < s.storage.Length; i++) {
-                // Example: with oldTarget 10000 and target2 20000, a slot at 10000 goes to 20000
-                // and a slot at 4000 stays. If target2 falls to 8000, a 9000 slot is cut to 8000.
+                // Example: with oldTarget 10000 and targetCapacity 20000, a slot at 10000 goes to 20000
+                // and a slot at 4000 stays. If targetCapacity falls to 8000, a 9000 slot is cut to 8000.
                 // Loaded stations are only ever raised, and only after a capacity has been applied
                 // to them.
-                if (st.imported) { if (st.capacity > 0 && target2 > oldTarget && s.storage[i].max == oldTarget) s.storage[i].max = target2; }
-                else if (i >= old || s.storage[i].max == oldTarget) s.storage[i].max = target2;
-                else s.storage[i].max = Math.Min(s.storage[i].max, target2);
+                if (st.imported) { if (st.capacity > 0 && targetCapacity > oldTarget && s.storage[i].max == oldTarget) s.storage[i].max = targetCapacity; }
+                else if (i >= old || s.storage[i].max == oldTarget) s.storage[i].max = targetCapacity;
+                else s.storage[i].max = Math.Min(s.storage[i].max, targetCapacity);
             }
             // The applied default becomes oldTarget on the next call, which is how custom limits
             // are told apart from defaults.
-            st.capacity = target2; Repair(s); if (s.storage.Length > 5) Needs(s);
+            st.capacity = targetCapacity; Repair(s); if (s.storage.Length > 5) Needs(s);
         }
         internal static void GrowFleet(StationComponent s, int drones, int ships) {
             // Arrays only grow, and null arrays stay null.

@@ -66,7 +66,7 @@ internal static partial class L10n {
         }
         if (IsSpanish && __0 != null && (GenesisSpanishByKey.TryGetValue(__0, out string spanish) || Es.TryGetValue(__0, out spanish))) { __result = spanish; return; }
         // This applies only to an English locale whose result still contains Han. Other
-        // non-Spanish locales are left untouched at 72.
+        // non-Spanish locales are left untouched by the return below.
         if (!IsSpanish && EnglishLocale(Localization.CurrentLanguageLCID) && HasHan(__result)) {
             // Preserve English UI pages when major-mod prefixes change the
             // translation key. Translate the Han key first, then the rendered
@@ -145,7 +145,7 @@ internal static partial class L10n {
         // The tail starts with a space, so it is trimmed before lookup and moved onto its own
         // line.
         if (s.EndsWith(extensionTail, StringComparison.Ordinal)) return Spanish(s.Substring(0, s.Length - extensionTail.Length)) + "\n" + Spanish(extensionTail.Trim());
-        // This generic split comes after the patterns at 112–115, which contain " · " themselves
+        // This generic split comes after the patterns above that contain " · " themselves
         // and would otherwise be split apart.
         if (s.Contains(" · ")) return string.Join(" · ", s.Split([" · "], StringSplitOptions.None).Select(Spanish));
         // 3082 & 1023 = 10, so this is a Spanish LCID used outside a Spanish locale. The native
