@@ -19,7 +19,8 @@ public class ConstructionTests
         return ids;
     }
     static bool Pending(int id) => Factory.prebuildPool[id].id == id;
-    static string Undo() { Host.Press(KeyCode.LeftControl, KeyCode.Z); Host.Frames(2); return UIRealtimeTip.Last; }
+    /// <summary>Undo dismantles at least one entry a frame (3 ms budget), so a batch of three is done four frames after the key.</summary>
+    static string Undo() { Host.Press(KeyCode.LeftControl, KeyCode.Z); Host.Frames(4); return UIRealtimeTip.Last; }
 
     [Fact]
     public void J4_ControlZDismantlesTheNewestBatchPendingOrBuilt()
@@ -39,7 +40,7 @@ public class ConstructionTests
     {
         Start.NewGame();
         var ids = Place(2);
-        Start.OpenPanel("Construction"); Host.Click("Undo latest construction"); Host.Frames(3);
+        Start.OpenPanel("Construction"); Host.Click("Undo latest construction"); Host.Frames(4);
         Assert.StartsWith("Undo: 2 constructions dismantled", UIRealtimeTip.Last);
         Place(1); Start.Plugin.ClosePanel();
         DSPGame.StartGame(); Host.Frame();
@@ -73,7 +74,8 @@ public class ConstructionTests
     {
         Start.NewGame();
         var ids = Place(2);
-        Assert.Equal("Undo: 0 constructions dismantled; 0 changed/removed entries skipped; 2 blocked (kept for retry).", SolvaRio.UndoConstruction.Undo(Factory, 0, (f, id) => false));
+        string blocked = null; SolvaRio.UndoConstruction.BeginUndo(Factory, 0, (f, id) => false, m => blocked = m); Host.Frames(3);
+        Assert.Equal("Undo: 0 constructions dismantled; 0 changed/removed entries skipped; 2 blocked (kept for retry).", blocked);
         Assert.Equal("Undo: 2 constructions dismantled; 0 changed/removed entries skipped; 0 blocked (kept for retry).", Undo());
     }
 }
