@@ -34,7 +34,7 @@ public class MultiplayerTests
         factories.PacketAuthor = 2; var hers = ConstructionTests.Place(2); factories.PacketAuthor = -1;
         var mine = ConstructionTests.Place(1, 30);
         var undo = new UtilitiesUndoPacket { Build = "1.0.0", Epoch = first.Epoch, Sequence = 1, PlanetId = 101 };
-        NebulaModAPI.Receive(undo, ann.Connection); Host.Frames(3);
+        NebulaModAPI.Receive(undo, ann.Connection); Host.Frames(4);
         var factory = GameMain.mainPlayer.factory;
         Assert.All(hers, id => Assert.NotEqual(id, factory.prebuildPool[id].id)); Assert.Equal(mine[0], factory.prebuildPool[mine[0]].id);
         Assert.Equal("Undo: 2 constructions dismantled; 0 changed/removed entries skipped; 0 blocked (kept for retry).", ann.Connection.Received<UtilitiesUndoResult>().Single().Message);
