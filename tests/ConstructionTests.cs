@@ -19,8 +19,8 @@ public class ConstructionTests
         return ids;
     }
     static bool Pending(int id) => Factory.prebuildPool[id].id == id;
-    /// <summary>Undo dismantles at least one entry a frame (3 ms budget), so a batch of three is done four frames after the key.</summary>
-    static string Undo() { Host.Press(KeyCode.LeftControl, KeyCode.Z); Host.Frames(4); return UIRealtimeTip.Last; }
+    /// <summary>Undo works within a 3 ms budget a frame and may wait a frame behind it, so a batch of three is done four frames after the key.</summary>
+    internal static string Undo() { Host.Press(KeyCode.LeftControl, KeyCode.Z); Host.Frames(4); return UIRealtimeTip.Last; }
 
     [Fact]
     public void J4_ControlZDismantlesTheNewestBatchPendingOrBuilt()

@@ -91,7 +91,7 @@ public class GhostTests
     {
         Start.NewGame();
         int belt = -ConstructionTests.Place(1, 5, 2001)[0]; ConstructionTests.Place(1, 5.8f, 2001);
-        Host.Press(KeyCode.LeftControl, KeyCode.Z); Host.Frames(4);
+        ConstructionTests.Undo();
         var bp = new BuildPreview { lpos2 = new Vector3(5.45f, 200, -30) };
         Assert.True(Build.clickTool.MatchInserter(bp));
         Assert.Equal(belt, bp.outputObjId); Assert.Equal(new Vector3(5.5f, 200, -30), bp.lpos2);

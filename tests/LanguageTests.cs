@@ -17,8 +17,7 @@ public class LanguageTests
             Assert.True(Host.Shows("Atajo de ajustes: F10 + LeftControl (configurable en BepInEx)."));
             Start.Plugin.ClosePanel();
             ConstructionTests.Place(1);
-            Host.Press(KeyCode.LeftControl, KeyCode.Z); Host.Frames(4);
-            Assert.StartsWith("Deshecho: 1 construcciones desmontadas", UIRealtimeTip.Last);
+            Assert.StartsWith("Deshecho: 1 construcciones desmontadas", ConstructionTests.Undo());
             Assert.Equal("Densidad", Localization.Translate("Density"));
             Assert.Equal("BIOMA OCEANICO", Localization.Translate("XR_Container_009"));
             DSPGame.EndGame(); UIRoot.instance.galaxySelect._Open(); Host.Frame();
