@@ -189,8 +189,8 @@ internal static class UndoConstruction
         if (!ReferenceEquals(world, GameMain.data)) Reset();
         TickJobs();
         // A queued request is consumed every tick, even when it is ignored.
-        bool local = requested; requested = false;
-        if (key == null || (!local && !(key.Value.IsDown() && !UtilitiesPlugin.Instance.PanelOpen)) || VFInput.inputing || !UtilitiesPlugin.Ready || DSPGame.IsMenuDemo) return;
+        bool wasRequested = requested; requested = false;
+        if (key == null || (!wasRequested && !(key.Value.IsDown() && !UtilitiesPlugin.Instance.PanelOpen)) || VFInput.inputing || !UtilitiesPlugin.Ready || DSPGame.IsMenuDemo) return;
         var factory = GameMain.mainPlayer?.factory; if (factory == null) return;
         if (UtilitiesPlugin.IsMultiplayer()) { if (!UtilitiesPlugin.NetworkReady) UIRealtimeTip.Popup(L10n.Text("Undo unavailable: multiplayer integration failed to initialize."), true, 0); else NebulaBridge.RequestUndo(factory.planetId); return; }
         var action = GameMain.mainPlayer.controller.actionBuild; var owner = GameMain.data;
